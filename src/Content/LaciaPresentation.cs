@@ -147,7 +147,7 @@ namespace Lacia.Content
         /// </summary>
         public float TransitionProgress { get { return InstantPreview ? 1f : Mathf.Clamp01(blendAge / Mathf.Max(0.001f, blendSeconds)); } }
         public LaciaAirState AirState { get; private set; }
-        private bool AirPose { get { return AirState != LaciaAirState.None; } }
+        private bool AirPose { get { return AirState != LaciaAirState.Grounded; } }
         public string AirClip { get { return AirState == LaciaAirState.Landing ? "single_skill_01_a_end" : "single_skill_01_a"; } }
         /// <summary>
         /// This threshold is a horizontal speed above 0.1.

@@ -244,6 +244,29 @@ namespace Lacia.RoR2Mod
             foreach (var light in clone.GetComponentsInChildren<Light>(true)) light.color = Palette(0.5f, rainbow);
             return clone;
         }
+        public static GameObject ExplosionPrefab(bool rainbow) => explosions[rainbow ? 1 : 0];
+        public static GameObject FlightPrefab(bool rainbow) => flights[rainbow ? 1 : 0];
+        /// <summary>
+        /// Spawns the explosion in the owner's palette, scaled to the blast radius.
+        /// </summary>
+        public static void Explosion(CharacterBody owner, Vector3 point, float radius)
+        {
+            var controller = owner ? owner.GetComponent<LaciaController>() : null;
+            EffectManager.SpawnEffect(ExplosionPrefab(controller && controller.Skin5), new EffectData { origin = point, scale = radius }, true);
+            ExplosionCount++;
+        }
+        /// <summary>
+        /// Attaches the firebolt flight and its energy trail to parent, in the skin's palette.
+        /// </summary>
+        public static GameObject Flight(bool skin5, Transform parent)
+        {
+            var visual = UnityEngine.Object.Instantiate(FlightPrefab(skin5), parent, false);
+            UnityEngine.Object.Instantiate(trails[skin5 ? 1 : 0], visual.transform, false);
+            foreach (var ghost in visual.GetComponentsInChildren<ProjectileGhostController>(true)) ghost.enabled = false;
+            foreach (var particles in visual.GetComponentsInChildren<ParticleSystem>()) particles.Play(false);
+            FlightCount++;
+            return visual;
+        }
         /// <summary>
         /// Spawns a purely visual blue firebolt at parent's origin. Nothing here destroys it.
         /// </summary>

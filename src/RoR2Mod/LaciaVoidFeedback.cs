@@ -43,5 +43,37 @@ namespace Lacia.RoR2Mod
             }
             Debug.Log("LACIA_VOID_VISUALS_READY tracer=" + tracer.name + " muzzle=" + muzzle.name + " impact=" + impact.name);
         }
+        /// <summary>
+        /// The view kick of a shot: the Void Fiend primary's recoil for a beam and the Railgunner
+        /// pistol's for a cannon shot, read once from the native states.
+        /// </summary>
+        public static float RecoilAmplitude(bool cannon)
+        {
+            if (!profilesLoaded)
+            {
+                var beam = EntityStateCatalog.InstantiateState(typeof(EntityStates.VoidSurvivor.Weapon.FireHandBeam)) as EntityStates.VoidSurvivor.Weapon.FireHandBeam;
+                var pistol = EntityStateCatalog.InstantiateState(typeof(EntityStates.Railgunner.Weapon.FirePistol)) as EntityStates.Railgunner.Weapon.FirePistol;
+                if (beam == null || pistol == null) throw new InvalidOperationException("Native Void Fiend or Railgunner primary state is unavailable");
+                primaryRecoil = beam.recoilAmplitude; cannonRecoil = pistol.recoilAmplitude; profilesLoaded = true;
+            }
+            return cannon ? cannonRecoil : primaryRecoil;
+        }
+        // Skin 5 takes the rainbow copies at index 1.
+        public static void Muzzle(bool skin5, Vector3 origin, Vector3 direction)
+        {
+            EffectManager.SpawnEffect(muzzles[skin5 ? 1 : 0], new EffectData { origin = origin, rotation = Quaternion.LookRotation(direction) }, true);
+            MuzzleCount++;
+        }
+        public static void Impact(bool skin5, Vector3 point)
+        {
+            EffectManager.SpawnEffect(impacts[skin5 ? 1 : 0], new EffectData { origin = point }, true);
+            ImpactCount++;
+        }
+        /// <summary>The tracer runs from start to origin, as the native beam tracer does.</summary>
+        public static void Beam(bool skin5, Vector3 from, Vector3 to)
+        {
+            EffectManager.SpawnEffect(beams[skin5 ? 1 : 0], new EffectData { origin = to, start = from }, true);
+            BeamCount++;
+        }
     }
 }

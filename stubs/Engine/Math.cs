@@ -36,9 +36,12 @@ namespace UnityEngine
         public void Normalize() => this = normalized;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
+        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta) { var d = target - current; float m = d.magnitude; return m <= maxDistanceDelta || m == 0f ? target : current + d / m * maxDistanceDelta; }
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
         public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
+        public float this[int index] => index == 0 ? x : index == 1 ? y : z;
+        public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
         public static Vector3 ProjectOnPlane(Vector3 v, Vector3 normal) { float s = Dot(normal, normal); return s < Mathf.Epsilon ? v : v - normal * (Dot(v, normal) / s); }
         public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis)
@@ -211,6 +214,7 @@ namespace UnityEngine
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
+        public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
         public static int FloorToInt(float f) => (int)MathF.Floor(f);
         public static int RoundToInt(float f) => (int)MathF.Round(f);
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
@@ -256,6 +260,7 @@ namespace UnityEngine
     {
         public byte r, g, b, a;
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
     }
 
     public struct Rect

@@ -91,7 +91,7 @@ namespace UnityEngine
             for (var type = from.GetType(); type != null && type != typeof(Component); type = type.BaseType)
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (field.IsNotSerialized || typeof(Delegate).IsAssignableFrom(field.FieldType) || field.IsInitOnly && !field.FieldType.IsValueType) continue;
+                    if (field.IsDefined(typeof(NonSerializedAttribute), false) || typeof(Delegate).IsAssignableFrom(field.FieldType) || field.IsInitOnly && !field.FieldType.IsValueType) continue;
                     if (type == typeof(Behaviour) || type == typeof(MonoBehaviour)) { if (field.Name.Contains("enabled")) field.SetValue(to, field.GetValue(from)); continue; }
                     field.SetValue(to, Remap(field.GetValue(from), map, 0));
                 }
@@ -114,7 +114,7 @@ namespace UnityEngine
                 foreach (var item in list) copy.Add(Remap(item, map, depth + 1));
                 return copy;
             }
-            if (type.IsValueType || type.IsSerializable && !(value is Delegate))
+            if (type.IsValueType || !(value is Delegate))
             {
                 if (!type.IsValueType && !type.IsDefined(typeof(SerializableAttribute), false)) return value;
                 object copy = type.IsValueType ? value : Activator.CreateInstance(type, true);
@@ -134,7 +134,7 @@ namespace UnityEngine
         /// <summary>A prefab root (built by the game, loaded from a bundle or cloned by the modding
         /// API) is never live: its behaviours get no messages until it is instantiated.</summary>
         public bool isPrefab { get; set; }
-        public Transform transform { get; }
+        public Transform transform { get; private set; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public GameObject gameObject => this;
@@ -162,6 +162,13 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             var component = (Component)Activator.CreateInstance(type, true);
+            if (component is Transform replacement)
+            {
+                // A RectTransform takes the place of the plain transform, as the engine does.
+                replacement.localPosition = transform.localPosition; replacement.localRotation = transform.localRotation; replacement.localScale = transform.localScale;
+                components.Remove(transform); Attach(replacement); transform = replacement;
+                return replacement;
+            }
             Attach(component);
             if (activeInHierarchy && component is MonoBehaviour behaviour) EngineLoop.Wake(behaviour);
             return component;
