@@ -105,7 +105,7 @@ namespace RoR2
         public static GameObject FindBodyPrefab(string bodyName) => bodyPrefabs.FirstOrDefault(p => p.name == bodyName);
         internal static void Register(GameObject prefab) { prefab.GetComponent<CharacterBody>().bodyIndex = (BodyIndex)bodyPrefabs.Count; bodyPrefabs.Add(prefab); }
     }
-    public static class SkillCatalog { internal static readonly List<SkillDef> skillDefs = new List<SkillDef>(); internal static void Register(SkillDef skill) => skillDefs.Add(skill); }
+    public static class SkillCatalog { public static readonly List<SkillDef> skillDefs = new List<SkillDef>(); internal static void Register(SkillDef skill) => skillDefs.Add(skill); }
     public static class SurvivorCatalog { public static readonly List<SurvivorDef> survivorDefs = new List<SurvivorDef>(); }
     public static class EffectCatalog
     {

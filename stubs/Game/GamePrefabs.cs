@@ -183,7 +183,7 @@ namespace RoR2
         private static GameObject Monster()
         {
             var root = Body("LemurianBody", "LEMURIAN_BODY_NAME", false);
-            var body = root.GetComponent<CharacterBody>(); body.baseMaxHealth = 1000f; body.levelMaxHealth = 0f; body.baseArmor = 0f; body.baseDamage = 10f; body.levelDamage = 0f;
+            var body = root.GetComponent<CharacterBody>(); body.baseMaxHealth = 1000f; body.levelMaxHealth = 0f; body.baseRegen = 0f; body.levelRegen = 0f; body.baseArmor = 0f; body.baseDamage = 10f; body.levelDamage = 0f;
             root.AddComponent<DeathRewards>().expReward = 25;
             return root;
         }

@@ -217,7 +217,16 @@ namespace RoR2
             currentSkinIndex = skinIndex;
             var parameters = skins[skinIndex].skinDefParams;
             if (!parameters) return;
-            foreach (var activation in parameters.gameObjectActivations) if (activation.gameObject) activation.gameObject.SetActive(activation.shouldActivate);
+            // The skin names objects under its root object; the same paths are found under this model.
+            var root = skins[skinIndex].rootObject ? skins[skinIndex].rootObject.transform : null;
+            foreach (var activation in parameters.gameObjectActivations)
+            {
+                if (!activation.gameObject || !root) continue;
+                var path = new List<string>();
+                for (var t = activation.gameObject.transform; t && t != root; t = t.parent) path.Insert(0, t.name);
+                var target = transform.Find(string.Join("/", path));
+                if (target) target.gameObject.SetActive(activation.shouldActivate);
+            }
         }
     }
 
