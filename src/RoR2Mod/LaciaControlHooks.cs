@@ -154,6 +154,7 @@ namespace Lacia.RoR2Mod
             // A false prefix skips the original, so a fully resisted buff is never applied;
             // otherwise duration has been shortened in place.
             if (!self.Receive(kind, ref duration, false)) return false;
+            __args[1] = duration;
             // Raised only when the original will run; BuffEnd lowers it again.
             self.buffDepth++; __state = self; return true;
         }

@@ -51,6 +51,7 @@ namespace StandInHost
         /// pod on the first stage, and steps the loop until the player has left the pod.</summary>
         public void StartRun()
         {
+            current?.EndRun(); current = this;
             Run = new GameObject("Run").AddComponent<Run>();
             foreach (var type in new[] { typeof(TeamManager), typeof(ExperienceManager), typeof(GlobalEventManager), typeof(RoR2.Console) }) Run.gameObject.AddComponent(type);
             EngineLoop.Frame(Time.fixedDeltaTime);
@@ -61,6 +62,15 @@ namespace StandInHost
             masterObject.AddComponent<PlayerCharacterMasterController>();
             BuildCameraAndHud();
             EnterStage();
+        }
+
+        private static Session current;
+        /// <summary>Ends the run as the game does when another starts: its stage, monsters, player, camera, HUD and run go.</summary>
+        private void EndRun()
+        {
+            var gones = Monsters.Where(m => m).SelectMany(m => new Component[] { m, m.master });
+            foreach (var gone in gones.Concat(new Component[] { Player, PlayerMaster, StageObject ? StageObject.transform : null, camera, icons[0] ? icons[0].transform.parent : null, Run }))
+                if (gone) UnityEngine.Object.Destroy(gone.gameObject);
         }
 
         /// <summary>Moves the run to its next stage: the old stage and its monsters go, the player
@@ -147,6 +157,7 @@ namespace StandInHost
             master.bodyPrefab = prefab; master.teamIndex = ally ? TeamIndex.Player : TeamIndex.Monster;
             var body = master.SpawnBody(position, Quaternion.identity);
             body.isElite = elite;
+            if (!ally) body.inputBank.held.Add("skill1"); // a monster stands and fires its primary at the nearest enemy whenever it is ready
             if (boss && TeleporterInteraction.instance) TeleporterInteraction.instance.bossGroup.AddBoss(body);
             Monsters.Add(body);
             return body;
@@ -195,7 +206,8 @@ namespace StandInHost
                 var slots = new[] { player.skillLocator.primary, player.skillLocator.secondary, player.skillLocator.utility, player.skillLocator.special };
                 text.AppendLine("  skills " + string.Join(" ", slots.Select(s => s.skillDef.skillName + " stock=" + s.stock + " cooldown=" + Round(s.cooldownRemaining))));
                 var visual = player.modelLocator.modelTransform.Cast<Transform>().Where(t => t.gameObject.activeSelf && t.name.StartsWith("LaciaVisual")).Select(t => t.name);
-                text.AppendLine("  skin " + player.skinIndex + " visual " + string.Join(",", visual));
+                var animator = player.modelLocator.modelTransform.GetComponentInChildren<Animator>();
+                text.AppendLine("  skin " + player.skinIndex + " visual " + string.Join(",", visual) + (animator ? " clip " + animator.CurrentStateName(0) + " at " + Round(animator.CurrentStateTime(0)) : ""));
             }
             foreach (var monster in Monsters.Where(m => m)) text.AppendLine("monster " + Describe(monster));
             return text.ToString().TrimEnd();

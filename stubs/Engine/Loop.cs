@@ -61,8 +61,9 @@ namespace UnityEngine
             {
                 if (gameObject.activeInHierarchy) Deactivate(gameObject);
                 foreach (var behaviour in gameObject.GetComponentsInChildren<MonoBehaviour>(true)) if (behaviour.awoken) Send(behaviour, "OnDestroy");
+                var nodes = gameObject.GetComponentsInChildren<Transform>(true); // taken before their components are marked destroyed
                 foreach (var component in gameObject.GetComponentsInChildren<Component>(true)) component.destroyed = true;
-                foreach (var child in gameObject.GetComponentsInChildren<Transform>(true)) { child.gameObject.destroyed = true; Live.Remove(child.gameObject); }
+                foreach (var child in nodes) { child.gameObject.destroyed = true; Live.Remove(child.gameObject); }
                 gameObject.transform.SetParent(null, false);
             }
             else if (target is Component component)

@@ -93,6 +93,8 @@ namespace UnityEngine
                 {
                     if (field.IsDefined(typeof(NonSerializedAttribute), false) || typeof(Delegate).IsAssignableFrom(field.FieldType) || field.IsInitOnly && !field.FieldType.IsValueType) continue;
                     if (type == typeof(Behaviour) || type == typeof(MonoBehaviour)) { if (field.Name.Contains("enabled")) field.SetValue(to, field.GetValue(from)); continue; }
+                    // A script's private fields are not serialized unless marked [SerializeField]: the copy keeps its fresh values.
+                    if (!field.IsPublic && !field.IsDefined(typeof(SerializeField), false) && type.Assembly != typeof(Component).Assembly) continue;
                     field.SetValue(to, Remap(field.GetValue(from), map, 0));
                 }
         }

@@ -384,9 +384,13 @@ namespace UnityEngine
     }
 
     /// <summary>Holds the states and layers its prefab lists; Play records the state and
-    /// normalized time per layer and Update advances that time (no clips, so no pose).</summary>
+    /// normalized time per layer and Update advances that time. The placeholder clips hold the
+    /// rest pose, so Update writes it back to the skinned renderers' bones under the animator.</summary>
     public sealed class Animator : Behaviour
     {
+        private Transform[] bones;
+        private Vector3[] restPositions;
+        private Quaternion[] restRotations;
         private string[] states = new string[0], layers = { "Base Layer" };
         private int[] current = new int[1];
         private float[] times = new float[1], weights = { 1f };
@@ -418,7 +422,16 @@ namespace UnityEngine
             times[layer] = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime;
         }
         /// <summary>Advances every layer's normalized time by deltaTime × speed (clips of one second).</summary>
-        public void Update(float deltaTime) { for (int i = 0; i < times.Length; i++) times[i] += deltaTime * speed; }
+        public void Update(float deltaTime)
+        {
+            for (int i = 0; i < times.Length; i++) times[i] += deltaTime * speed;
+            if (bones == null)
+            {
+                bones = GetComponentsInChildren<SkinnedMeshRenderer>(true).SelectMany(r => r.bones).Where(b => b && b.IsChildOf(transform)).Distinct().ToArray();
+                restPositions = bones.Select(b => b.localPosition).ToArray(); restRotations = bones.Select(b => b.localRotation).ToArray();
+            }
+            for (int i = 0; i < bones.Length; i++) if (bones[i]) bones[i].SetLocalPositionAndRotation(restPositions[i], restRotations[i]);
+        }
         public string CurrentStateName(int layer) => states.FirstOrDefault(s => StringToHash(s) == current[layer]);
         public float CurrentStateTime(int layer) => times[layer];
     }

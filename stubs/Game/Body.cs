@@ -59,7 +59,8 @@ namespace RoR2
         public float armor { get; private set; }
         public float barrierDecayRate { get; private set; }
         public float level { get; set; } = 1f;
-        public bool isSprinting { get; set; }
+        private bool sprinting;
+        public bool isSprinting { get => sprinting; set { if (sprinting == value) return; sprinting = value; RecalculateStats(); } }
         public bool isPlayerControlled => master && master.GetComponent<PlayerCharacterMasterController>();
         public bool hasEffectiveAuthority => true;
         public HealthComponent healthComponent { get; private set; }
@@ -100,6 +101,7 @@ namespace RoR2
             regen = (baseRegen + levelRegen * levels + args.baseRegenAdd) * (1f + args.regenMultAdd) * args.regenTotalMult;
             moveSpeed = (baseMoveSpeed + levelMoveSpeed * levels + args.baseMoveSpeedAdd) * (1f + args.moveSpeedMultAdd) * args.moveSpeedTotalMult / (1f + args.moveSpeedReductionMultAdd);
             if (isSprinting) moveSpeed *= sprintingSpeedMultiplier;
+            if (HasBuff(RoR2Content.Buffs.Entangle) || HasBuff(RoR2Content.Buffs.LunarSecondaryRoot)) moveSpeed = 0f; // rooted
             acceleration = baseAcceleration;
             jumpPower = (baseJumpPower + levelJumpPower * levels + args.baseJumpPowerAdd) * (1f + args.jumpPowerMultAdd) * args.jumpPowerTotalMult;
             maxJumpHeight = jumpPower * jumpPower / (2f * -Physics.gravity.y);

@@ -146,17 +146,17 @@ namespace RoR2
         public delegate bool HitCallback(BulletAttack bulletAttack, ref BulletHit hitInfo);
         public static readonly FilterCallback defaultFilterCallback = (BulletAttack bullet, ref BulletHit hit) => !hit.entityObject || hit.entityObject != bullet.owner;
         /// <summary>Deals the bullet's damage to a hurtbox's health, with the weapon as inflictor;
-        /// returns whether the bullet goes on (it stops at anything that is not a hurtbox).</summary>
+        /// returns whether the bullet goes on: past hurtboxes, stopping at anything else (the world).</summary>
         public static readonly HitCallback defaultHitCallback = (BulletAttack bullet, ref BulletHit hit) =>
         {
             if (!hit.hitHurtBox || !hit.hitHurtBox.healthComponent) return false;
             var health = hit.hitHurtBox.healthComponent;
             var ownerBody = bullet.owner ? bullet.owner.GetComponent<TeamComponent>() : null;
-            if (ownerBody && !FriendlyFireManager.ShouldDirectHitProceed(health, ownerBody.teamIndex)) return false;
+            if (ownerBody && !FriendlyFireManager.ShouldDirectHitProceed(health, ownerBody.teamIndex)) return true;
             var info = new DamageInfo { attacker = bullet.owner, inflictor = bullet.weapon, damage = bullet.damage, crit = bullet.isCrit, position = hit.point, procCoefficient = bullet.procCoefficient, damageType = bullet.damageType, inflictedHurtbox = hit.hitHurtBox, force = hit.direction * bullet.force };
             health.TakeDamage(info);
             if (GlobalEventManager.instance) { GlobalEventManager.instance.OnHitEnemy(info, health.gameObject); GlobalEventManager.instance.OnHitAll(info, health.gameObject); }
-            return false;
+            return true;
         };
         public void Fire()
         {
@@ -209,7 +209,8 @@ namespace RoR2
     public class TeamManager : MonoBehaviour
     {
         public static TeamManager instance;
-        public static readonly uint naturalLevelCap = 99;
+        /// <summary>The highest level experience reaches; the curve below stays within ulong up to it.</summary>
+        public static readonly uint naturalLevelCap = 90;
         private readonly Dictionary<TeamIndex, ulong> experience = new Dictionary<TeamIndex, ulong>();
         private void Awake() => instance = this;
         /// <summary>Experience needed for a level: 20 for level 2, each level 1.55 times the last step.</summary>

@@ -32,6 +32,10 @@ namespace RoR2
             ["RoR2/Base/Vagrant/VagrantNovaCharge.prefab"] = () => Timed(Visual("ChargeMegaNova", false, false)),
             ["RoR2/Base/Vagrant/VagrantNovaAreaIndicator.prefab"] = () => Timed(Visual("NovaAreaIndicator", false, false)),
             ["RoR2/Base/Drones/StunDroneArc.prefab"] = BuildStunDroneArc,
+            ["BurnEffect"] = () => Attached("BurnEffect", typeof(BurnEffectControllerHelper)),
+            ["GoldAffixEffect"] = () => Attached("GoldAffixEffect"),
+            ["SharedSufferingEffect"] = () => Attached("SharedSufferingEffect", typeof(TemporaryVisualEffect), typeof(SharedSufferingPassiveEffectAnimationController)),
+            ["VagrantNovaItemBodyAttachment"] = () => Attached("VagrantNovaItemBodyAttachment", typeof(NetworkedBodyAttachment), typeof(EntityStateMachine), typeof(ChildLocator)),
         };
         public static GameObject Get(string path)
         {
@@ -49,7 +53,8 @@ namespace RoR2
             BuffDef Buff(string name, bool debuff, bool stack = false) => BuffCatalog.Register(new BuffDef { name = name, isDebuff = debuff, canStack = stack });
             RoR2Content.Buffs.Cloak = Buff("bdCloak", false); RoR2Content.Buffs.Entangle = Buff("bdEntangle", true); RoR2Content.Buffs.Nullified = Buff("bdNullified", true);
             RoR2Content.Buffs.LunarSecondaryRoot = Buff("bdLunarSecondaryRoot", true); RoR2Content.Buffs.Slow50 = Buff("bdSlow50", true); RoR2Content.Buffs.Cripple = Buff("bdCripple", true);
-            RoR2Content.Buffs.OnFire = Buff("bdOnFire", true, true); DLC2Content.Buffs.DisableAllSkills = Buff("bdDisableAllSkills", true);
+            RoR2Content.Buffs.OnFire = Buff("bdOnFire", true, true); RoR2Content.Buffs.AffixGold = Buff("bdAffixGold", false); RoR2Content.Buffs.SharedSuffering = Buff("bdSharedSuffering", false);
+            DLC2Content.Buffs.DisableAllSkills = Buff("bdDisableAllSkills", true);
             DLC3Content.Buffs.VultureRoot = Buff("bdVultureRoot", true); DLC3Content.Buffs.Jailed = Buff("bdJailed", true); DLC3Content.Buffs.InventoryDisable = Buff("bdInventoryDisable", true);
             RoR2Content.Items.UtilitySkillMagazine = new ItemDef { name = "UtilitySkillMagazine", itemIndex = (ItemIndex)0 };
             EntityStates.VagrantMonster.ChargeMegaNova.chargingEffectPrefab = Get("RoR2/Base/Vagrant/VagrantNovaCharge.prefab");
@@ -79,6 +84,19 @@ namespace RoR2
             particles.AddComponent<ParticleSystem>(); particles.AddComponent<ParticleSystemRenderer>().sharedMaterial = Material(name + "Particles", false);
             if (trail) { var t = Child(root, "Trail").AddComponent<TrailRenderer>(); t.sharedMaterial = Material(name + "Trail", ramp); }
             Child(root, "Light").AddComponent<Light>();
+            return root;
+        }
+        /// <summary>An effect that rides on a body: its particles emit from a skinned mesh, scaled by the hierarchy.</summary>
+        private static GameObject Attached(string name, params Type[] components)
+        {
+            var root = Prefab(name);
+            foreach (var type in components) root.AddComponent(type);
+            var particles = Child(root, name == "VagrantNovaItemBodyAttachment" ? "ChargeSparks" : "Particles").AddComponent<ParticleSystem>();
+            var shape = particles.shape; shape.shapeType = ParticleSystemShapeType.SkinnedMeshRenderer;
+            var main = particles.main; main.scalingMode = ParticleSystemScalingMode.Hierarchy;
+            var burn = root.GetComponent<BurnEffectControllerHelper>(); if (burn) burn.burnParticleSystem = particles;
+            var locator = root.GetComponent<ChildLocator>(); if (locator) locator.transformPairs = new[] { new ChildLocator.NameTransformPair { name = "ChargeSparks", transform = particles.transform } };
+            var machine = root.GetComponent<EntityStateMachine>(); if (machine) machine.initialStateType = machine.mainStateType = new SerializableEntityStateType(typeof(EntityStates.VagrantNovaItem.BaseVagrantNovaItemState));
             return root;
         }
         private static GameObject Effect(GameObject visual) { visual.AddComponent<EffectComponent>().soundName = "Play_" + visual.name; return visual; }
@@ -170,7 +188,7 @@ namespace RoR2
             var modelBase = Child(root, "ModelBase");
             var model = Child(modelBase, "mdl" + name);
             root.AddComponent<ModelLocator>().modelTransform = model.transform;
-            var characterModel = model.AddComponent<CharacterModel>();
+            var characterModel = model.AddComponent<CharacterModel>(); characterModel.body = body;
             model.AddComponent<LODGroup>();
             var mesh = Child(model, name + "Mesh");
             var renderer = mesh.AddComponent<SkinnedMeshRenderer>(); renderer.sharedMaterial = Material(name + "Material", false);
@@ -185,6 +203,7 @@ namespace RoR2
             var root = Body("LemurianBody", "LEMURIAN_BODY_NAME", false);
             var body = root.GetComponent<CharacterBody>(); body.baseMaxHealth = 1000f; body.levelMaxHealth = 0f; body.baseRegen = 0f; body.levelRegen = 0f; body.baseArmor = 0f; body.baseDamage = 10f; body.levelDamage = 0f;
             root.AddComponent<DeathRewards>().expReward = 25;
+            var fire = root.GetComponent<SkillLocator>().primary.skillFamily.defaultSkillDef; fire.requiredStock = fire.stockToConsume = 1; // one shot per 2 s recharge
             return root;
         }
     }

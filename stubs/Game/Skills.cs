@@ -123,7 +123,7 @@ namespace RoR2
         public CharacterBody commonComponents { get; private set; }
         public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName) => gameObject ? gameObject.GetComponents<EntityStateMachine>().FirstOrDefault(m => m.customName == customName) : null;
         private void Awake() { commonComponents = GetComponent<CharacterBody>(); }
-        private void Start() { if (state == null) SetState(EntityStateCatalog.InstantiateState(initialStateType.stateType ?? mainStateType.stateType ?? typeof(Idle))); }
+        private void Start() { if (state != null) return; var queued = nextState; SetState(EntityStateCatalog.InstantiateState(initialStateType.stateType ?? mainStateType.stateType ?? typeof(Idle))); nextState = queued; }
         public void SetNextState(EntityState newNextState) { newNextState.outer = this; nextState = newNextState; }
         public void SetNextStateToMain() => SetNextState(EntityStateCatalog.InstantiateState(mainStateType.stateType ?? typeof(Idle)));
         public bool CanInterruptState(InterruptPriority interruptPriority) => state == null || (nextState ?? state).GetMinimumInterruptPriority() <= interruptPriority;

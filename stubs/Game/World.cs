@@ -130,7 +130,7 @@ namespace RoR2
     }
     public static class PickupCatalog { public static PickupIndex FindPickupIndex(ItemIndex itemIndex) => itemIndex < 0 ? PickupIndex.none : new PickupIndex((int)itemIndex); }
     public class GenericPickupController : MonoBehaviour { public PickupIndex pickupIndex; }
-    /// <summary>A droplet falls from its launch point and leaves a pickup on the ground.</summary>
+    /// <summary>A droplet launched at a point of the stage with its pickup; it stays in the world until the stage goes.</summary>
     public class PickupDropletController : MonoBehaviour
     {
         public PickupIndex pickupIndex;
@@ -138,13 +138,14 @@ namespace RoR2
         {
             var droplet = new GameObject("PickupDroplet").AddComponent<PickupDropletController>();
             droplet.pickupIndex = pickupIndex; droplet.transform.position = position;
+            if (Stage.instance) droplet.transform.SetParent(Stage.instance.transform, true);
             Debug.Log("PICKUP_DROPLET index=" + pickupIndex.value + " position=" + position);
         }
     }
 
     public static class RoR2Content
     {
-        public static class Buffs { public static BuffDef Cloak, Entangle, Nullified, LunarSecondaryRoot, Slow50, Cripple, OnFire; }
+        public static class Buffs { public static BuffDef Cloak, Entangle, Nullified, LunarSecondaryRoot, Slow50, Cripple, OnFire, AffixGold, SharedSuffering; }
         public static class Items { public static ItemDef UtilitySkillMagazine; }
     }
     public static class DLC2Content { public static class Buffs { public static BuffDef DisableAllSkills; } }
@@ -196,14 +197,31 @@ namespace RoR2
         public RendererInfo[] baseRendererInfos = Array.Empty<RendererInfo>();
         public ItemDisplayRuleSet itemDisplayRuleSet;
         [SerializeField] private SkinnedMeshRenderer mainSkinnedMeshRenderer;
-        private GameObject goldAffixEffect;
+        private GameObject goldAffixEffect, burnEffect, sufferingEffect;
         [Serializable] public struct RendererInfo { public Renderer renderer; public Material defaultMaterial; public UnityEngine.Rendering.ShadowCastingMode defaultShadowCastingMode; public bool ignoreOverlays, hideOnDeath; }
         public SkinnedMeshRenderer GetMainRenderer() => mainSkinnedMeshRenderer;
-        /// <summary>Starts or stops the gold affix's particles as the body gains or loses the gold elite affix.</summary>
-        public void UpdateGoldAffix(bool active, GameObject effectPrefab = null)
+        /// <summary>Shows the attached effects while the body burns, holds the gold affix or shares suffering.</summary>
+        private void Update()
         {
-            if (active && !goldAffixEffect && effectPrefab) goldAffixEffect = Instantiate(effectPrefab, transform, false);
-            else if (!active && goldAffixEffect) { Destroy(goldAffixEffect); goldAffixEffect = null; }
+            if (!body) return;
+            if (Attach(ref burnEffect, body.HasBuff(RoR2Content.Buffs.OnFire), "BurnEffect"))
+                burnEffect.GetComponent<BurnEffectControllerHelper>().InitializeBurnEffect(GetMainRenderer() ? GetMainRenderer() : baseRendererInfos.FirstOrDefault().renderer);
+            if (Attach(ref sufferingEffect, body.HasBuff(RoR2Content.Buffs.SharedSuffering), "SharedSufferingEffect"))
+            {
+                sufferingEffect.GetComponent<TemporaryVisualEffect>().healthComponent = body.healthComponent;
+                sufferingEffect.GetComponent<SharedSufferingPassiveEffectAnimationController>().AssignRendererInfos(baseRendererInfos);
+            }
+            UpdateGoldAffix();
+        }
+        /// <summary>Starts or stops the gold affix's particles as the body gains or loses the gold elite affix.</summary>
+        private void UpdateGoldAffix() => Attach(ref goldAffixEffect, body.HasBuff(RoR2Content.Buffs.AffixGold), "GoldAffixEffect");
+        /// <summary>Puts the effect under the model when it starts (then true) and removes it when it ends.</summary>
+        private bool Attach(ref GameObject effect, bool active, string prefab)
+        {
+            if (active == (bool)effect) return false;
+            if (active) effect = Instantiate(GamePrefabs.Get(prefab), transform, false);
+            else { Destroy(effect); effect = null; }
+            return active;
         }
     }
 
@@ -308,7 +326,12 @@ namespace RoR2
         [Serializable] public struct NameTransformPair { public string name; public Transform transform; }
         public Transform FindChild(string childName) => transformPairs.FirstOrDefault(p => p.name == childName).transform;
     }
-    public class NetworkedBodyAttachment : MonoBehaviour { public CharacterBody attachedBody; }
+    public class NetworkedBodyAttachment : MonoBehaviour
+    {
+        public CharacterBody attachedBody;
+        /// <summary>Rides on the body from now on (an item's attachment, such as the Genesis Loop's).</summary>
+        public void AttachToGameObjectAndSpawn(GameObject newAttachedBodyObject) { attachedBody = newAttachedBodyObject.GetComponent<CharacterBody>(); transform.SetParent(newAttachedBodyObject.transform, false); }
+    }
     public class TemporaryVisualEffect : MonoBehaviour { public HealthComponent healthComponent; }
     /// <summary>The burn's particles, bound to the burning body's model renderer when the burn starts.</summary>
     public class BurnEffectControllerHelper : MonoBehaviour
