@@ -117,6 +117,10 @@ namespace Lacia.Tests
                 Assert.InRange(LaciaAssets.PlayedSounds - played, Mathf.FloorToInt(walked / stride), Mathf.FloorToInt(walked / stride) + 1);
                 Assert.Equal(missing, LaciaAssets.MissingSounds);
             }
+            // A move of 3 m or more within a frame is no walk: it plays no step and clears the stride.
+            int before = LaciaAssets.PlayedSounds;
+            var at = player.footPosition; player.transform.position += Vector3.forward * 10f; session.Wait(.1f); Assert.Equal(10f, player.footPosition.z - at.z, 3);
+            Assert.Equal(before, LaciaAssets.PlayedSounds);
         }
 
         [Fact]

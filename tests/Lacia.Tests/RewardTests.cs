@@ -51,11 +51,11 @@ namespace Lacia.Tests
         public void TeleporterBossRaisesTheTeamThreeLevelsOncePerGroup()
         {
             var session = host.Start();
-            int logged = Logged("LACIA_TELEPORTER_LEVEL");
+            int logged = Logged("LACIA_TELEPORTER_LEVEL"), raised = Logged("LACIA_TELEPORTER_LEVEL level=2->5");
             Kill(session, boss: true); // its own 25 experience first takes the team to level 2
-            Assert.Equal((logged + 1, 5u), (Logged("LACIA_TELEPORTER_LEVEL level=2->5"), Level));
+            Assert.Equal((raised + 1, 5u), (Logged("LACIA_TELEPORTER_LEVEL level=2->5"), Level));
             Assert.Equal(25ul, Kill(session, boss: true));
-            Assert.Equal(5u, Level);
+            Assert.Equal((logged + 1, 5u), (Logged("LACIA_TELEPORTER_LEVEL"), Level));
         }
 
         [Fact]
