@@ -153,7 +153,6 @@ namespace UnityEngine
         public static float time, fixedTime, deltaTime = 0.02f, fixedDeltaTime = 0.02f, unscaledTime, timeScale = 1f;
         public static int frameCount;
         public static bool inFixedTimeStep;
-        public static float unscaledDeltaTime => deltaTime;
     }
 
     public static class Debug

@@ -168,7 +168,6 @@ namespace UnityEngine
         }
         public static Matrix4x4 identity => new() { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
         public Vector3 MultiplyVector(Vector3 v) => new(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
-        public Vector3 MultiplyPoint(Vector3 p) => MultiplyPoint3x4(p);
         /// <summary>The inverse of an affine matrix (rotation, scale and translation).</summary>
         public Matrix4x4 inverse
         {

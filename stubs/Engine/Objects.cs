@@ -8,15 +8,12 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
-
     public class Object
     {
         private static int nextId;
         private readonly int id = ++nextId;
         internal bool destroyed;
         public virtual string name { get; set; } = "";
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => id;
         private static bool Dead(Object o) => ReferenceEquals(o, null) || o.destroyed;
         public static bool operator ==(Object a, Object b) { bool da = Dead(a), db = Dead(b); return da || db ? da && db : ReferenceEquals(a, b); }
@@ -255,7 +252,6 @@ namespace UnityEngine
     {
         internal bool awoken, started;
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.stopped = true; }
         public void StopAllCoroutines() => EngineLoop.StopCoroutines(this);
     }
 
@@ -267,14 +263,9 @@ namespace UnityEngine
 
     public class YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour owner; internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>(); internal float resumeAt; internal bool stopped;
     }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public RequireComponent(Type type) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
 }

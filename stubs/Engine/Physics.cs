@@ -170,7 +170,6 @@ namespace UnityEngine
         static readonly HashSet<(int, int)> ignored = new HashSet<(int, int)>();
         static (int, int) Pair(Collider a, Collider b) { int x = a.GetInstanceID(), y = b.GetInstanceID(); return x < y ? (x, y) : (y, x); }
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { if (ignore) ignored.Add(Pair(collider1, collider2)); else ignored.Remove(Pair(collider1, collider2)); }
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => ignored.Contains(Pair(collider1, collider2));
 
         static List<Collider> Candidates(int layerMask, QueryTriggerInteraction query)
         {
@@ -206,8 +205,6 @@ namespace UnityEngine
             => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global)
             => Nearest(Sweep(origin, 0, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global)
-            => Sweep(origin, 0, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global)
             => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global)

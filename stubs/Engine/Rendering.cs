@@ -33,12 +33,9 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => properties[name] = value;
         public float GetFloat(string name) => properties.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetTexture(string name, Texture value) => properties[name] = value;
-        public Texture GetTexture(string name) => properties.TryGetValue(name, out var v) ? v as Texture : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
@@ -51,7 +48,6 @@ namespace UnityEngine
         public void SetVector(string name, Vector4 value) => values[name] = value;
         public float GetFloat(string name) => values.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : default;
-        public Vector4 GetVector(string name) => values.TryGetValue(name, out var v) && v is Vector4 c ? c : default;
     }
 
     public class Renderer : Component
@@ -80,11 +76,6 @@ namespace UnityEngine
         public bool updateWhenOffscreen;
         public Transform[] bones { get => (Transform[])bones_.Clone(); set => bones_ = (Transform[])(value ?? new Transform[0]).Clone(); }
         public float GetBlendShapeWeight(int index) => index < blendShapeWeights.Length ? blendShapeWeights[index] : 0f;
-        public void SetBlendShapeWeight(int index, float value)
-        {
-            if (index >= blendShapeWeights.Length) Array.Resize(ref blendShapeWeights, index + 1);
-            blendShapeWeights[index] = value;
-        }
         /// <summary>Linear skinning of the current pose (blend shapes at their current weights),
         /// expressed in this transform's space with its scale left applied.</summary>
         public void BakeMesh(Mesh mesh)
@@ -209,7 +200,6 @@ namespace UnityEngine
         private Color32[] Readable => pixels ?? throw new InvalidOperationException("Texture '" + name + "' is not readable.");
         public void SetPixels(Color[] colors) { var p = Readable; if (colors.Length != p.Length) throw new ArgumentException("SetPixels: wrong pixel count"); for (int i = 0; i < p.Length; i++) p[i] = colors[i]; }
         public void SetPixels32(Color32[] colors) { var p = Readable; if (colors.Length != p.Length) throw new ArgumentException("SetPixels32: wrong pixel count"); Array.Copy(colors, p, p.Length); }
-        public Color[] GetPixels() => Readable.Select(c => (Color)c).ToArray();
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { _ = Readable; if (makeNoLongerReadable) pixels = null; }
         /// <summary>Replaces size and pixels (rows bottom to top), as an image decode does.</summary>
         internal void Load(int width, int height, Color32[] data) { this.width = width; this.height = height; pixels = data; }
@@ -260,7 +250,6 @@ namespace UnityEngine
         public Gradient colorGradient { get => gradient.Clone(); set => gradient = value.Clone(); }
         public int positionCount { get => positions.Length; set => Array.Resize(ref positions, value); }
         public void SetPosition(int index, Vector3 position) => positions[index] = position;
-        public Vector3 GetPosition(int index) => positions[index];
     }
 
     /// <summary>Its trail points are not recorded: Clear has nothing to drop.</summary>
@@ -295,13 +284,11 @@ namespace UnityEngine
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public enum ParticleSystemShapeType { Sphere, Hemisphere, Cone, Box, Mesh, ConeVolume, Circle, SingleSidedEdge, MeshRenderer, SkinnedMeshRenderer }
 
-    /// <summary>Particles are not simulated: the system keeps whether it plays and emits, and
-    /// counts its last particles alive for startLifetime after emission stops. Modules are views
-    /// that write through to it.</summary>
+    /// <summary>Particles are not simulated: the system keeps whether it plays and emits.
+    /// Modules are views that write through to it.</summary>
     public sealed class ParticleSystem : Component
     {
         private bool started, emitting_;
-        private float aliveUntil = float.NegativeInfinity;
         private bool playOnAwake = true, emissionEnabled = true, overLifetimeEnabled, bySpeedEnabled;
         private int maxParticles = 1000;
         private float simulationSpeed = 1f, startLifetime = 5f, startSize = 1f, rateOverTimeMultiplier = 10f;
@@ -311,19 +298,13 @@ namespace UnityEngine
         private SkinnedMeshRenderer shapeRenderer;
 
         public bool isEmitting => started ? emitting_ : playOnAwake && gameObject.activeInHierarchy;
-        public bool isPlaying => isEmitting || Time.time < aliveUntil;
         private IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
         public void Play(bool withChildren = true) { foreach (var s in Systems(withChildren)) { s.started = true; s.emitting_ = true; } }
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
-            foreach (var s in Systems(withChildren))
-            {
-                if (s.isEmitting) s.aliveUntil = Time.time + s.startLifetime / Mathf.Max(s.simulationSpeed, 1e-4f);
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) s.aliveUntil = float.NegativeInfinity;
-                s.started = true; s.emitting_ = false;
-            }
+            foreach (var s in Systems(withChildren)) { s.started = true; s.emitting_ = false; }
         }
-        public void Clear(bool withChildren = true) { foreach (var s in Systems(withChildren)) s.aliveUntil = float.NegativeInfinity; }
+        public void Clear(bool withChildren = true) { }
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -411,7 +392,6 @@ namespace UnityEngine
         }
         public int GetLayerIndex(string layerName) => Array.IndexOf(layers, layerName);
         public void SetLayerWeight(int layerIndex, float weight) => weights[layerIndex] = weight;
-        public float GetLayerWeight(int layerIndex) => weights[layerIndex];
         public bool HasState(int layerIndex, int stateID) => layerIndex >= 0 && layerIndex < layers.Length && states.Any(s => StringToHash(s) == stateID);
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => Play(StringToHash(stateName), layer, normalizedTime);
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)

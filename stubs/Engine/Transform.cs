@@ -14,7 +14,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get => parent_; set => SetParent(value, true); }
         public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
         public Transform root => parent_ == null ? this : parent_.root;
         public void SetParent(Transform p) => SetParent(p, true);
@@ -29,7 +28,6 @@ namespace UnityEngine
             var parentScale = p ? p.lossyScale : Vector3.one;
             localScale = new Vector3(scale.x / parentScale.x, scale.y / parentScale.y, scale.z / parentScale.z);
         }
-        public int GetSiblingIndex() => parent_ ? parent_.children.IndexOf(this) : 0;
         public Matrix4x4 localToWorldMatrix => (parent_ ? parent_.localToWorldMatrix : Matrix4x4.identity) * Matrix4x4.TRS(localPosition, localRotation, localScale);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
         public Vector3 position
@@ -47,22 +45,14 @@ namespace UnityEngine
             get { var p = parent_ ? parent_.lossyScale : Vector3.one; return new Vector3(p.x * localScale.x, p.y * localScale.y, p.z * localScale.z); }
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public void SetLocalPositionAndRotation(Vector3 position, Quaternion rotation) { localPosition = position; localRotation = rotation; }
         public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
-        public Vector3 InverseTransformPoint(Vector3 point) => worldToLocalMatrix.MultiplyPoint3x4(point);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
-        public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);
         public void LookAt(Vector3 worldPosition) { var d = worldPosition - position; if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d); }
         public void LookAt(Transform target) => LookAt(target.position);
-        public void Rotate(Vector3 eulers) => localRotation = localRotation * Quaternion.Euler(eulers);
-        public void Translate(Vector3 translation) => position += translation;
         public bool IsChildOf(Transform other) { for (var t = this; t != null; t = t.parent_) if (t == other) return true; return false; }
         public Transform Find(string path)
         {
@@ -76,14 +66,10 @@ namespace UnityEngine
             }
             return node;
         }
-        public void DetachChildren() { foreach (var child in children.ToArray()) child.SetParent(null, true); }
     }
 
     public sealed class RectTransform : Transform
     {
         public Vector2 anchorMin, anchorMax, anchoredPosition, sizeDelta, pivot = new Vector2(.5f, .5f), offsetMin, offsetMax;
-        public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
-        public void SetSizeWithCurrentAnchors(RectTransform.Axis axis, float size) { if (axis == Axis.Horizontal) sizeDelta = new Vector2(size, sizeDelta.y); else sizeDelta = new Vector2(sizeDelta.x, size); }
-        public enum Axis { Horizontal, Vertical }
     }
 }

@@ -20,7 +20,7 @@ namespace RoR2
     {
         public BuffIndex buffIndex = BuffIndex.None;
         public Color buffColor = Color.white;
-        public bool canStack, isDebuff, isCooldown, isHidden;
+        public bool canStack, isDebuff, isCooldown;
         public Sprite iconSprite;
     }
 
@@ -38,9 +38,8 @@ namespace RoR2
         public Color bodyColor = Color.white;
         public float baseMaxHealth = 100f, levelMaxHealth = 30f, baseRegen = 1f, levelRegen = .2f, baseMoveSpeed = 7f, levelMoveSpeed, baseAcceleration = 80f;
         public float baseJumpPower = 15f, levelJumpPower, baseDamage = 12f, levelDamage = 2.4f, baseAttackSpeed = 1f, levelAttackSpeed, baseCrit = 1f, levelCrit, baseArmor, levelArmor;
-        public float baseMaxShield, sprintingSpeedMultiplier = 1.45f;
-        public int baseJumpCount = 1;
-        public bool isChampion, hideCrosshair, isElite;
+        public float sprintingSpeedMultiplier = 1.45f;
+        public bool hideCrosshair, isElite;
         public Transform coreTransform;
         public HurtBox mainHurtBox;
         public CharacterMaster master;
@@ -74,7 +73,6 @@ namespace RoR2
         public Vector3 corePosition => coreTransform ? coreTransform.position : transform.position + Vector3.up;
         public Vector3 footPosition => transform.position;
         public float radius = .5f;
-        public bool isCloaked => HasBuff(RoR2Content.Buffs.Cloak);
         public float cooldownMultiplier { get; private set; } = 1f;
 
         private void Awake()
@@ -185,8 +183,6 @@ namespace RoR2
                 RemoveBuff(index);
             }
         }
-        /// <summary>The time left on the longest timed stack of a buff (0 when it has none).</summary>
-        public float GetTimedBuffRemaining(BuffDef buffDef) => buffDef ? timedBuffs.Where(t => t.index == buffDef.buffIndex).Select(t => t.timer).DefaultIfEmpty(0f).Max() : 0f;
     }
 
     public class HealthComponent : MonoBehaviour
@@ -275,7 +271,6 @@ namespace RoR2
         public bool isBoss;
         private CharacterBody body;
         public CharacterBody GetBody() => body;
-        public GameObject GetBodyObject() => body ? body.gameObject : null;
         public Loadout loadout = new Loadout();
         /// <summary>Spawns this master's body prefab, seated with its loadout's skin.</summary>
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)

@@ -126,8 +126,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     public struct AsyncOperationHandle<TObject>
     {
         internal TObject result;
-        public TObject Result => result;
-        public bool IsDone => true;
         public TObject WaitForCompletion() => result;
     }
 }

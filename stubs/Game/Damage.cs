@@ -20,7 +20,6 @@ namespace RoR2
         public DamageTypeExtended damageTypeExtended;
         public DamageSource damageSource;
         public static explicit operator DamageTypeCombo(DamageType type) => new DamageTypeCombo { damageType = type };
-        public static implicit operator DamageTypeCombo(DamageType? type) => new DamageTypeCombo { damageType = type ?? DamageType.Generic };
     }
 
     public class DamageInfo
@@ -77,7 +76,6 @@ namespace RoR2
     public class HurtBox : MonoBehaviour
     {
         public HealthComponent healthComponent;
-        public bool isBullseye = true;
         public Collider collider => GetComponent<Collider>();
         public TeamIndex teamIndex => healthComponent && healthComponent.body && healthComponent.body.teamComponent ? healthComponent.body.teamComponent.teamIndex : TeamIndex.None;
     }
@@ -188,7 +186,7 @@ namespace RoR2
     /// <summary>On a monster: the experience its killer's team earns.</summary>
     public class DeathRewards : MonoBehaviour
     {
-        public uint expReward, goldReward;
+        public uint expReward;
         public void OnKilledServer(DamageReport damageReport)
         {
             var attacker = damageReport.attackerBody;

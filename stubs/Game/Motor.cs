@@ -16,7 +16,6 @@ namespace RoR2
         public event MovementHitDelegate onMovementHit;
         public Vector3 velocity, moveDirection;
         public float mass = 100f, airControl = .25f;
-        public bool isFlying;
         public Rigidbody[] ignoredRigidbodies = Array.Empty<Rigidbody>();
         public bool isGrounded { get; private set; }
         public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);

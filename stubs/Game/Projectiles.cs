@@ -48,11 +48,11 @@ namespace RoR2.Projectile
         }
     }
     public class ProjectileStickOnImpact : MonoBehaviour { }
-    public class ProjectileImpactExplosion : MonoBehaviour { public GameObject impactEffect; public float blastRadius = 8f; }
+    public class ProjectileImpactExplosion : MonoBehaviour { public GameObject impactEffect; }
     public class ProjectileGhostController : MonoBehaviour { }
 }
 
-namespace RoR2.Networking { public static class NetworkSession { public static bool isHost => true; } }
+namespace RoR2.Networking { public static class NetworkSession { } }
 namespace RoR2.Orbs { public abstract class Orb { } }
 
 namespace UnityEngine.Networking

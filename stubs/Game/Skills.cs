@@ -21,7 +21,7 @@ namespace RoR2.Skills
         public InterruptPriority interruptPriority = InterruptPriority.Any;
         public float baseRechargeInterval = 1f;
         public int baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1;
-        public bool mustKeyPress, isCombatSkill = true, cancelSprintingOnActivation = true, canceledFromSprinting, beginSkillCooldownOnSkillEnd, fullRestockOnAssign = true, resetCooldownTimerOnUse;
+        public bool mustKeyPress, isCombatSkill = true, cancelSprintingOnActivation = true, canceledFromSprinting, beginSkillCooldownOnSkillEnd;
         public virtual bool CanExecute(GenericSkill skillSlot) => skillSlot.stock >= requiredStock && (!skillSlot.stateMachine || skillSlot.stateMachine.CanInterruptState(interruptPriority));
         public virtual float GetRechargeInterval(GenericSkill skillSlot) => baseRechargeInterval;
         public virtual int GetMaxStock(GenericSkill skillSlot) => baseMaxStock;
@@ -103,7 +103,6 @@ namespace RoR2
             if (stock < maxStock && rechargeStopwatch < 0f) rechargeStopwatch = 0f;
             return true;
         }
-        public void Reset() { stock = maxStock; rechargeStopwatch = 0f; }
     }
 
     public class SkillLocator : MonoBehaviour
@@ -111,7 +110,7 @@ namespace RoR2
         public GenericSkill primary, secondary, utility, special;
         public PassiveSkill passiveSkill;
         public GenericSkill[] allSkills => GetComponents<GenericSkill>();
-        [Serializable] public struct PassiveSkill { public bool enabled; public string skillNameToken, skillDescriptionToken, keywordToken; public Sprite icon; }
+        [Serializable] public struct PassiveSkill { public bool enabled; public string skillNameToken, skillDescriptionToken; public Sprite icon; }
     }
 
     public class EntityStateMachine : MonoBehaviour
@@ -211,7 +210,6 @@ namespace EntityStates
 
     public class BaseSkillState : BaseState
     {
-        public GenericSkill activatorSkillSlot { get; set; }
         protected bool IsKeyDownAuthority()
         {
             var bank = inputBank; var skills = skillLocator;

@@ -16,8 +16,7 @@ namespace RoR2
     {
         public int intVal;
         public LayerMask mask => (LayerMask)(1 << intVal);
-        public LayerMask collisionMask => mask;
-        public static readonly LayerIndex world = new LayerIndex { intVal = 11 }, entityPrecise = new LayerIndex { intVal = 23 }, projectile = new LayerIndex { intVal = 14 }, defaultLayer = new LayerIndex { intVal = 0 };
+        public static readonly LayerIndex world = new LayerIndex { intVal = 11 }, entityPrecise = new LayerIndex { intVal = 23 }, projectile = new LayerIndex { intVal = 14 };
     }
 
     public static class Util
@@ -129,7 +128,6 @@ namespace RoR2
         public static bool operator !=(PickupIndex a, PickupIndex b) => a.value != b.value;
     }
     public static class PickupCatalog { public static PickupIndex FindPickupIndex(ItemIndex itemIndex) => itemIndex < 0 ? PickupIndex.none : new PickupIndex((int)itemIndex); }
-    public class GenericPickupController : MonoBehaviour { public PickupIndex pickupIndex; }
     /// <summary>A droplet launched at a point of the stage with its pickup; it stays in the world until the stage goes.</summary>
     public class PickupDropletController : MonoBehaviour
     {
@@ -157,10 +155,9 @@ namespace RoR2
         {
             public bool down, wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState) { wasDown = down; down = newState; }
         }
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact;
+        public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
         public Vector3 moveVector;
         private Vector3 aim = Vector3.forward;
         public Vector3 aimDirection { get => aim; set => aim = value.normalized; }
@@ -198,7 +195,7 @@ namespace RoR2
         public ItemDisplayRuleSet itemDisplayRuleSet;
         [SerializeField] private SkinnedMeshRenderer mainSkinnedMeshRenderer;
         private GameObject goldAffixEffect, burnEffect, sufferingEffect;
-        [Serializable] public struct RendererInfo { public Renderer renderer; public Material defaultMaterial; public UnityEngine.Rendering.ShadowCastingMode defaultShadowCastingMode; public bool ignoreOverlays, hideOnDeath; }
+        [Serializable] public struct RendererInfo { public Renderer renderer; public Material defaultMaterial; public UnityEngine.Rendering.ShadowCastingMode defaultShadowCastingMode; public bool ignoreOverlays; }
         public SkinnedMeshRenderer GetMainRenderer() => mainSkinnedMeshRenderer;
         /// <summary>Shows the attached effects while the body burns, holds the gold affix or shares suffering.</summary>
         private void Update()
@@ -265,16 +262,16 @@ namespace RoR2
         public ProjectileGhostReplacement[] projectileGhostReplacements;
         public MinionSkinReplacement[] minionSkinReplacements;
         public GameObjectActivation[] gameObjectActivations = Array.Empty<GameObjectActivation>();
-        [Serializable] public struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
-        [Serializable] public struct ProjectileGhostReplacement { public GameObject projectilePrefab, projectileGhostReplacementPrefab; }
-        [Serializable] public struct MinionSkinReplacement { public GameObject minionBodyPrefab; public SkinDef minionSkin; }
+        [Serializable] public struct MeshReplacement { }
+        [Serializable] public struct ProjectileGhostReplacement { }
+        [Serializable] public struct MinionSkinReplacement { }
         [Serializable] public struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
     }
 
     public class ItemDisplayRuleSet : ScriptableObject
     {
         public KeyAssetRuleGroup[] keyAssetRuleGroups;
-        [Serializable] public struct KeyAssetRuleGroup { public UnityEngine.Object keyAsset; }
+        [Serializable] public struct KeyAssetRuleGroup { }
     }
 
     public class SurvivorDef : ScriptableObject
@@ -290,7 +287,6 @@ namespace RoR2
     {
         public GameObject prefab;
         public EffectIndex index = EffectIndex.Invalid;
-        public string prefabName => prefab ? prefab.name : null;
         public EffectDef() { }
         public EffectDef(GameObject effectPrefab) { prefab = effectPrefab; }
     }
@@ -311,9 +307,9 @@ namespace RoR2
             return instance;
         }
     }
-    public class ShakeEmitter : MonoBehaviour { public Wave wave; [Serializable] public struct Wave { public float amplitude, frequency, cycleOffset; } }
-    public class ObjectScaleCurve : MonoBehaviour { public Vector3 baseScale = Vector3.one; public float timeMax = 1f; public AnimationCurve overallCurve; public bool useOverallCurveOnly; }
-    public class AnimateShaderAlpha : MonoBehaviour { public float timeMax = 1f; public bool destroyOnEnd; }
+    public class ShakeEmitter : MonoBehaviour { public Wave wave; [Serializable] public struct Wave { public float amplitude, frequency; } }
+    public class ObjectScaleCurve : MonoBehaviour { public Vector3 baseScale = Vector3.one; public float timeMax = 1f; }
+    public class AnimateShaderAlpha : MonoBehaviour { public float timeMax = 1f; }
     public class DestroyOnTimer : MonoBehaviour
     {
         public float duration = 1f;
