@@ -5,6 +5,7 @@ using RoR2;
 using StandInHost;
 using UnityEngine;
 using Xunit;
+using static Lacia.Tests.HostFixture;
 
 namespace Lacia.Tests
 {
@@ -14,7 +15,6 @@ namespace Lacia.Tests
         private readonly HostFixture host;
         public ControlTests(HostFixture host) { this.host = host; }
 
-        private static EntityState BodyState(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Body").state;
         /// <summary>Applies a control the way a monster's hit does, then returns how long (seconds of game time) the condition holds.</summary>
         private static float Lasts(Session session, Action apply, Func<bool> on)
         {

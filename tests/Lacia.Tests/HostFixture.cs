@@ -28,6 +28,9 @@ namespace Lacia.Tests
             session.StartRun();
             return session;
         }
+        /// <summary>The health a body has lost.</summary>
+        public static float Lost(RoR2.CharacterBody body) => body.maxHealth - body.healthComponent.health;
+        public static EntityStates.EntityState BodyState(RoR2.CharacterBody body) => RoR2.EntityStateMachine.FindByCustomName(body.gameObject, "Body").state;
         private sealed class Tee : TextWriter
         {
             private readonly TextWriter a, b;

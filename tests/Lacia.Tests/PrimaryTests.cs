@@ -6,6 +6,7 @@ using RoR2;
 using StandInHost;
 using UnityEngine;
 using Xunit;
+using static Lacia.Tests.HostFixture;
 
 namespace Lacia.Tests
 {
@@ -15,7 +16,6 @@ namespace Lacia.Tests
         private readonly HostFixture host;
         public PrimaryTests(HostFixture host) { this.host = host; }
 
-        private static float Lost(CharacterBody monster) => monster.maxHealth - monster.healthComponent.health;
         /// <summary>A monster whose near side is the given distance down the aim ray (its hurtbox is a 0.5 m capsule).</summary>
         private static CharacterBody At(Session session, Vector3 direction, float distance)
         {

@@ -6,6 +6,7 @@ using RoR2;
 using StandInHost;
 using UnityEngine;
 using Xunit;
+using static Lacia.Tests.HostFixture;
 
 namespace Lacia.Tests
 {
@@ -24,8 +25,6 @@ namespace Lacia.Tests
             return session;
         }
         private static CharacterBody Monster(Session session, float x, float z) => session.Spawn("LemurianBody", false, false, false, new Vector3(x, 0f, z));
-        private static float Lost(CharacterBody body) => body.maxHealth - body.healthComponent.health;
-        private static EntityState State(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Body").state;
         private static LaciaChargeRing Ring(Session session) => session.Crosshair.GetComponent<LaciaChargeRing>();
         private static GenericSkill Secondary(Session session) => session.Player.skillLocator.secondary;
         private static void Wall(Session session, Vector3 center, Vector3 size)
@@ -53,13 +52,13 @@ namespace Lacia.Tests
             session.Release("skill2");
             session.Wait(.3f);
             Assert.Equal((10f + 99f, 90f, 0f), (Lost(struck), Lost(near), Lost(far)));
-            Assert.Equal((1f, 1f), (Assert.IsType<StunState>(State(struck)).stunDuration, Assert.IsType<StunState>(State(near)).stunDuration));
-            Assert.IsNotType<StunState>(State(far));
+            Assert.Equal((1f, 1f), (Assert.IsType<StunState>(BodyState(struck)).stunDuration, Assert.IsType<StunState>(BodyState(near)).stunDuration));
+            Assert.IsNotType<StunState>(BodyState(far));
             Assert.Equal((explosions + 1, flights + 1), (LaciaNativeCombatEffects.ExplosionCount, LaciaNativeCombatEffects.FlightCount));
             Assert.False(ring.Visible);
             Assert.InRange(Secondary(session).cooldownRemaining, 5.6f, 5.8f);
             session.Wait(1f);
-            Assert.IsNotType<StunState>(State(struck));
+            Assert.IsNotType<StunState>(BodyState(struck));
         }
 
         [Fact]
@@ -77,7 +76,7 @@ namespace Lacia.Tests
             session.Release("skill2");
             session.Wait(.3f);
             Assert.Equal((10f + 176f, 160f, 160f), (Lost(struck), Lost(near), Lost(far)));
-            Assert.All(new[] { struck, near, far }, m => Assert.Equal(2f, Assert.IsType<StunState>(State(m)).stunDuration));
+            Assert.All(new[] { struck, near, far }, m => Assert.Equal(2f, Assert.IsType<StunState>(BodyState(m)).stunDuration));
         }
 
         [Fact]

@@ -8,6 +8,7 @@ using RoR2.Projectile;
 using StandInHost;
 using UnityEngine;
 using Xunit;
+using static Lacia.Tests.HostFixture;
 
 namespace Lacia.Tests
 {
@@ -19,8 +20,7 @@ namespace Lacia.Tests
 
         private static readonly Vector3 Forward = new Vector3(0f, 0f, 1f), DiveAim = new Vector3(0f, -Mathf.Sin(60f * Mathf.Deg2Rad), Mathf.Cos(60f * Mathf.Deg2Rad));
         private static void Step(Session s) => s.Wait(Time.fixedDeltaTime);
-        private static float Lost(CharacterBody body) => body.maxHealth - body.healthComponent.health;
-        private static bool Stunned(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Body").state is EntityStates.StunState;
+        private static bool Stunned(CharacterBody body) => BodyState(body) is EntityStates.StunState;
         /// <summary>A hit of the given damage, or its crit (Lacia's crit chance is 1%).</summary>
         private static void AssertHit(float damage, CharacterBody victim) => Assert.Contains(Math.Round(Lost(victim), 2), new[] { Math.Round(damage, 2), Math.Round(damage * 2, 2) });
 
