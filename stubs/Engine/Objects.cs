@@ -209,7 +209,6 @@ namespace UnityEngine
             return result.ToArray();
         }
         public bool CompareTag(string value) => tag == value;
-        public static GameObject Find(string name) => EngineLoop.Live.FirstOrDefault(g => g && g.activeInHierarchy && g.name == name);
     }
 
     public class Component : Object

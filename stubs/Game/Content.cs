@@ -57,7 +57,6 @@ namespace RoR2.ContentManagement
     {
         public delegate void AddContentPackProviderDelegate(IContentPackProvider contentPackProvider);
         public static event Action<AddContentPackProviderDelegate> collectContentPackProviders;
-        public static readonly List<ContentPack> allLoadedContentPacks = new List<ContentPack>();
         public static void LoadContent()
         {
             var providers = new List<IContentPackProvider>();
@@ -68,7 +67,6 @@ namespace RoR2.ContentManagement
                 var args = new GetContentPackAsyncArgs();
                 Drain(provider.GenerateContentPackAsync(args));
                 Drain(provider.FinalizeAsync(new FinalizeAsyncArgs()));
-                allLoadedContentPacks.Add(args.output);
                 Catalogs.Register(args.output);
             }
         }
