@@ -243,7 +243,6 @@ namespace RoR2
         private void Die(DamageReport report)
         {
             destroyedBody = true;
-            GlobalEventManager.instance?.OnCharacterDeath(report);
             var rewards = GetComponent<DeathRewards>();
             if (rewards) rewards.OnKilledServer(report);
             BossGroup.OnMemberDied(body);

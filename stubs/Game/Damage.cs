@@ -173,12 +173,11 @@ namespace RoR2
     public class GlobalEventManager : MonoBehaviour
     {
         public static GlobalEventManager instance;
-        public static event Action<DamageReport> onServerDamageDealt, onCharacterDeathGlobal;
+        public static event Action<DamageReport> onServerDamageDealt;
         private void Awake() => instance = this;
         public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) { }
         public void OnHitAll(DamageInfo damageInfo, GameObject hitObject) { }
         internal static void ServerDamageDealt(DamageReport report) => onServerDamageDealt?.Invoke(report);
-        public void OnCharacterDeath(DamageReport damageReport) => onCharacterDeathGlobal?.Invoke(damageReport);
         /// <summary>Asked by the motor before fall damage; the plug-in's postfix adds its own immunity.</summary>
         public static bool IsImmuneToFallDamage(CharacterBody body) => !body || body.characterMotor == null;
     }

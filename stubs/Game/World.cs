@@ -35,7 +35,7 @@ namespace RoR2
                 characterBody.ClearTimedBuffs((BuffIndex)i);
                 while (characterBody.GetBuffCount((BuffIndex)i) > 0) characterBody.RemoveBuff((BuffIndex)i);
             }
-            if (removeStun) { var hurt = characterBody.GetComponent<SetStateOnHurt>(); var machine = EntityStateMachine.FindByCustomName(characterBody.gameObject, "Body"); if (machine && (machine.state is EntityStates.StunState || machine.state is EntityStates.FrozenState || machine.state is EntityStates.ShockState)) machine.SetNextStateToMain(); }
+            if (removeStun) { var machine = EntityStateMachine.FindByCustomName(characterBody.gameObject, "Body"); if (machine && (machine.state is EntityStates.StunState || machine.state is EntityStates.FrozenState || machine.state is EntityStates.ShockState)) machine.SetNextStateToMain(); }
         }
     }
 
