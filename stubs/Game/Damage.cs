@@ -118,8 +118,7 @@ namespace RoR2
             {
                 float falloff = falloffModel == FalloffModel.Linear ? 1f - Mathf.Clamp01(Mathf.Sqrt(hit.distanceSqr) / radius) * .75f : 1f;
                 var info = new DamageInfo { attacker = attacker, inflictor = inflictor, damage = baseDamage * falloff, crit = crit, position = hit.hitPosition, procCoefficient = procCoefficient, damageType = damageType, inflictedHurtbox = hit.hurtBox, force = bonusForce };
-                hit.hurtBox.healthComponent.TakeDamage(info);
-                if (GlobalEventManager.instance) { GlobalEventManager.instance.OnHitEnemy(info, hit.hurtBox.healthComponent.gameObject); GlobalEventManager.instance.OnHitAll(info, hit.hurtBox.healthComponent.gameObject); }
+                GlobalEventManager.Deal(hit.hurtBox.healthComponent, info);
             }
             return new Result { hitCount = hits.Count, hitPoints = hits.ToArray() };
         }
@@ -152,8 +151,7 @@ namespace RoR2
             var ownerBody = bullet.owner ? bullet.owner.GetComponent<TeamComponent>() : null;
             if (ownerBody && !FriendlyFireManager.ShouldDirectHitProceed(health, ownerBody.teamIndex)) return true;
             var info = new DamageInfo { attacker = bullet.owner, inflictor = bullet.weapon, damage = bullet.damage, crit = bullet.isCrit, position = hit.point, procCoefficient = bullet.procCoefficient, damageType = bullet.damageType, inflictedHurtbox = hit.hitHurtBox, force = hit.direction * bullet.force };
-            health.TakeDamage(info);
-            if (GlobalEventManager.instance) { GlobalEventManager.instance.OnHitEnemy(info, health.gameObject); GlobalEventManager.instance.OnHitAll(info, health.gameObject); }
+            GlobalEventManager.Deal(health, info);
             return true;
         };
         public void Fire()
@@ -178,6 +176,12 @@ namespace RoR2
         public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) { }
         public void OnHitAll(DamageInfo damageInfo, GameObject hitObject) { }
         internal static void ServerDamageDealt(DamageReport report) => onServerDamageDealt?.Invoke(report);
+        /// <summary>An attack's hit: the damage, then the on-hit and on-hit-all events.</summary>
+        internal static void Deal(HealthComponent victim, DamageInfo info)
+        {
+            victim.TakeDamage(info);
+            if (instance) { instance.OnHitEnemy(info, victim.gameObject); instance.OnHitAll(info, victim.gameObject); }
+        }
         /// <summary>Asked by the motor before fall damage; the plug-in's postfix adds its own immunity.</summary>
         public static bool IsImmuneToFallDamage(CharacterBody body) => !body || body.characterMotor == null;
     }

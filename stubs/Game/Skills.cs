@@ -214,9 +214,9 @@ namespace EntityStates
         {
             var bank = inputBank; var skills = skillLocator;
             if (!bank || !skills) return false;
-            return bank.IsDown(skills.primary && skills.primary.stateMachine == outer && skills.primary.skillDef && skills.primary.skillDef.activationState.stateType == GetType() ? 0
-                : skills.secondary && skills.secondary.skillDef && skills.secondary.skillDef.activationState.stateType == GetType() ? 1
-                : skills.utility && skills.utility.skillDef && skills.utility.skillDef.activationState.stateType == GetType() ? 2 : 3);
+            // The button of the slot whose skill runs this state.
+            int slot = Array.FindIndex(new[] { skills.primary, skills.secondary, skills.utility, skills.special }, s => s && s.skillDef && s.skillDef.activationState.stateType == GetType());
+            return slot >= 0 && bank.IsDown(slot);
         }
     }
 
