@@ -441,7 +441,7 @@ namespace Lacia.Content
             if (!animator) animator = GetComponentInChildren<Animator>(true);
             data = JsonConvert.DeserializeObject<LaciaPresentationData>(sourceData.text);
             // Malformed metadata fails loudly rather than leaving the component half-initialized.
-            if (data == null || data.clips == null) throw new InvalidOperationException("Lacia animation metadata failed to deserialize: " + sourceData.name);
+            if (data == null || data.clips == null) { data = null; throw new InvalidOperationException("Lacia animation metadata failed to deserialize: " + sourceData.name); }
             foreach (var renderer in GetComponentsInChildren<Renderer>(true))
             {
                 // Renderers are keyed by name, and a later duplicate name replaces an earlier one.

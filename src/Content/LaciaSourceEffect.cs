@@ -143,7 +143,7 @@ public sealed class LaciaSourceEffect : MonoBehaviour
             bool skin5 = special && e.key.EndsWith("_Skin5") && e.meshes[i].name.StartsWith("avmesh.gb#9");
             bool skin5Charge = charge && e.key.EndsWith("_Skin5") && e.meshes[i].name.StartsWith("avmesh.feng1");
             string meshName = e.meshes[i].name;
-            bool skin5Caps = special && (meshName.Contains("gy#") || meshName.Contains("yun#") || meshName.Contains("shang#") || meshName.Contains("Plane001"));
+            bool skin5Caps = special && e.key.EndsWith("_Skin5") && (meshName.Contains("gy#") || meshName.Contains("yun#") || meshName.Contains("shang#") || meshName.Contains("Plane001"));
             bool overChargeDisc = e.key.StartsWith("MonolithFire") && meshName.StartsWith("avmesh.chongjibo");
             // Surfaces line up with e.meshes by index, and any surface whose alpha is 0.001 or
             // less is hidden.

@@ -229,7 +229,7 @@ namespace Lacia.RoR2Mod
                             for (int v = voices.Count - 1; v >= 0; v--)
                             {
                                 var voice = voices[v];
-                                if (voice.stopped) { voices.RemoveAt(v); continue; }
+                                if (voice.stopped) { voice.finished = true; voices.RemoveAt(v); continue; }
                                 var clip = voice.clip;
                                 // A 44.1 kHz clip at rate 1 advances 0.91875 source frames per
                                 // output frame, and truncating the cursor picks the earlier frame

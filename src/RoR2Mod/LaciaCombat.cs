@@ -170,7 +170,7 @@ namespace Lacia.RoR2Mod
             // The snapshot is filled before the early return so AfterDamage always has the input
             // and starting health. Health includes barrier, so barrier loss counts as damage
             // taken.
-            __state = new DamageSnapshot { input = damageInfo.damage, health = __instance.combinedHealth + __instance.barrier,
+            __state = new DamageSnapshot { input = damageInfo.damage, health = __instance.combinedHealth,
                 attacker = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null };
             if (!NetworkServer.active || damageInfo.rejected || damageInfo.damage <= 0f) return;
             var attacker = __state.attacker; var victim = __instance.body;
@@ -196,7 +196,7 @@ namespace Lacia.RoR2Mod
             // Damage taken is measured from the health drop, so armor, caps and blocks are already
             // applied. It is clamped at zero so healing during the hit never counts as negative
             // damage.
-            float taken = Mathf.Max(0f, __state.health - __instance.combinedHealth - __instance.barrier);
+            float taken = Mathf.Max(0f, __state.health - __instance.combinedHealth);
             if (NetworkServer.active && !damageInfo.rejected && taken > 0f)
             {
                 // Marked is decided before damage is applied. Vulnerable is added as a 6 s timed

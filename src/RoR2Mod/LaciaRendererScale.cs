@@ -33,7 +33,7 @@ namespace Lacia.RoR2Mod
                 var local = renderer.transform.localScale;
                 float ratio = local.x;
                 // A scale already within 0.0001 of one needs no work.
-                if (Mathf.Abs(ratio - 1f) < 0.0001f) continue;
+                if (Mathf.Abs(ratio - 1f) < 0.0001f && Mathf.Abs(local.y - 1f) < 0.0001f && Mathf.Abs(local.z - 1f) < 0.0001f) continue;
                 // Only a positive uniform scale on a transform with no children can be folded into
                 // one factor, because a child would inherit the reset scale.
                 if (ratio <= 0f || Mathf.Abs(local.y - ratio) > 0.0001f ||

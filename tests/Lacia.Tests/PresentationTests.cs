@@ -174,6 +174,17 @@ namespace Lacia.Tests
             Assert.Equal(player.footPosition, shield.transform.position);
             session.Wait(3f);
             Assert.False(shield);
+            // A special loop hides its cap meshes on Skin5 only.
+            foreach (var (name, key, shown) in new[] { ("CapTest_Base", "SpecialLoop_Base", true), ("CapTest_Skin5", "SpecialLoop_Skin5", false) })
+            {
+                var effect = new GameObject(name).AddComponent<LaciaSourceEffect>();
+                effect.sourceData = new TextAsset("{\"key\":\"" + key + "\",\"frames\":1,\"fps\":30,\"bones\":[{\"positions\":[0,0,0],\"rotations\":[0,0,0,1],\"scales\":[1,1,1],\"visibility\":[1]}],\"materials\":[{\"colors\":[1,1,1,1],\"offsets\":[],\"uvSpeed\":[]}],\"meshes\":[{\"name\":\"gy#1\"}]}") { name = name };
+                effect.effectBones = new Transform[0]; effect.surfaces = new[] { effect.gameObject.AddComponent<SkinnedMeshRenderer>() };
+                effect.surfaceMaterials = effect.surfaceBones = new[] { 0 };
+                effect.Sample(.04f);
+                Assert.Equal(shown, effect.surfaces[0].enabled);
+                UnityEngine.Object.Destroy(effect.gameObject);
+            }
         }
 
         [Fact]
