@@ -96,21 +96,21 @@ namespace Lacia.RoR2Mod
                 foreach (var trail in arrows[colour].GetComponentsInChildren<TrailRenderer>(true)) trail.time = PrimaryTrailDuration;
                 trails[colour] = Clone(trailSource.gameObject, "LaciaCannonEnergyTrail" + (rainbow ? "Rainbow" : "Blue"), rainbow);
                 // The trail's own object was cloned, so its TrailRenderer sits on the clone root.
-                var trail0 = trails[colour].GetComponent<TrailRenderer>();
-                trail0.time = CannonTrailDuration;
-                trail0.minVertexDistance = 0.4f;
-                trail0.emitting = true;
+                var cannonTrail = trails[colour].GetComponent<TrailRenderer>();
+                cannonTrail.time = CannonTrailDuration;
+                cannonTrail.minVertexDistance = 0.4f;
+                cannonTrail.emitting = true;
                 // Keeps the object alive when the trail has no points left.
-                trail0.autodestruct = false;
-                trail0.widthMultiplier = 1f;
+                cannonTrail.autodestruct = false;
+                cannonTrail.widthMultiplier = 1f;
                 // Width is 0.16 at the head, 0.1 at 30% along and 0 at the tail.
-                trail0.widthCurve = new AnimationCurve(new Keyframe(0f, 0.16f), new Keyframe(CannonTrailDuration, PrimaryTrailDuration), new Keyframe(1f, 0f));
+                cannonTrail.widthCurve = new AnimationCurve(new Keyframe(0f, 0.16f), new Keyframe(0.3f, 0.1f), new Keyframe(1f, 0f));
                 // Replaces the gradient Clone tinted. Colour runs from palette 0.85 at the head to
                 // 0.05 at the tail; alpha falls from .95 to .65 at 40% and to fully clear at the
                 // end.
                 var gradient = new Gradient();
                 gradient.SetKeys(new[] {new GradientColorKey(Palette(0.85f, rainbow), 0f), new GradientColorKey(Palette(0.4f, rainbow), .5f), new GradientColorKey(Palette(.05f, rainbow), 1)}, new[] {new GradientAlphaKey(.95f,0), new GradientAlphaKey(.65f,.4f), new GradientAlphaKey(0,1)});
-                trail0.colorGradient = gradient;
+                cannonTrail.colorGradient = gradient;
                 explosions[colour] = Clone(source, "LaciaMageBombExplosion" + (rainbow ? "Rainbow" : "Blue"), rainbow);
                 foreach (var shake in explosions[colour].GetComponentsInChildren<ShakeEmitter>(true))
                 {
@@ -164,7 +164,7 @@ namespace Lacia.RoR2Mod
                 case ParticleSystemGradientMode.Color: return new ParticleSystem.MinMaxGradient(Tint(source.color, rainbow, .5f));
                 // The min colour takes palette position 0.1 and the max takes 0.8, so the random
                 // range spans most of the palette.
-                case ParticleSystemGradientMode.TwoColors: return new ParticleSystem.MinMaxGradient(Tint(source.colorMin, rainbow, PrimaryTrailDuration), Tint(source.colorMax, rainbow, .8f));
+                case ParticleSystemGradientMode.TwoColors: return new ParticleSystem.MinMaxGradient(Tint(source.colorMin, rainbow, 0.1f), Tint(source.colorMax, rainbow, .8f));
                 case ParticleSystemGradientMode.TwoGradients: return new ParticleSystem.MinMaxGradient(TintGradient(source.gradientMin, rainbow), TintGradient(source.gradientMax, rainbow));
                 // Handles the Gradient and RandomColor modes. The mode is set again because this
                 // constructor always sets Gradient.
