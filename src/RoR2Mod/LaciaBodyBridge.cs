@@ -176,7 +176,7 @@ namespace Lacia.RoR2Mod {
                 if (orbit) {orbit.originOffset=Vector3.down*1.2f;orbit.transform.SetPositionAndRotation(body.footPosition+Vector3.up*1.2f,Quaternion.Euler(0,orbitAngle,0));}
             } else Kill(ref orbit);
             if (body.HasBuff(LaciaCombat.ProjectileShield)) {
-                if (!shieldEffect) shieldEffect=LaciaAssets.Effect("Utility",skin5,body.footPosition,Quaternion.identity,scale:1.17f,loop:true,lifetime:0);
+                if (!shieldEffect) shieldEffect=LaciaAssets.Effect("Utility",skin5,body.footPosition,Quaternion.identity,scale:LaciaCombat.UtilityEffectScale,loop:true,lifetime:0);
                 if (shieldEffect) shieldEffect.transform.position=body.footPosition;
             } else Kill(ref shieldEffect);
         }

@@ -30,7 +30,7 @@ namespace Lacia.RoR2Mod {
   /// </summary>
   public static float RailgunRecoilForce {get {if (railgunRecoil==null){var s=EntityStateCatalog.InstantiateState(typeof(EntityStates.Railgunner.Weapon.FirePistol))as EntityStates.Railgunner.Weapon.FirePistol;if(s==null)throw new InvalidOperationException("Native Railgunner primary state is unavailable");railgunRecoil=s.selfKnockbackForce;Debug.Log("LACIA_CANNON_REFERENCE railgunForce="+s.selfKnockbackForce+" cannonForce="+railgunRecoil+" huntressDuration="+EntityStates.Huntress.HuntressWeapon.ThrowGlaive.baseDuration+" hop="+EntityStates.Huntress.HuntressWeapon.ThrowGlaive.smallHopStrength+" antigravity="+EntityStates.Huntress.HuntressWeapon.ThrowGlaive.antigravityStrength);}return railgunRecoil.Value;}}
   public static float CannonRecoilForce {get {return 900f;}}
-  public static float RecoilFor(bool full, bool enhanced){return enhanced?1300f:full?1500f:900f;}
+  public static float RecoilFor(bool full, bool enhanced){return enhanced?1300f:full?1500f:CannonRecoilForce;}
   public const float HoverStartFraction = 1f / 3f;
   private bool dead;
   private LaciaAudioVoice chargeLoop, specialLoop;
@@ -173,11 +173,11 @@ namespace Lacia.RoR2Mod {
    ApplyUtilityBuffs(landingCloak);
   }
   void ApplyUtilityBuffs(bool cloak){
-   float duration=cloak?5:3;
+   float duration=cloak?LaciaCombat.CloakDuration:LaciaCombat.ShieldDuration;
    if(!cloak)LaciaCombat.Refresh(Body,LaciaCombat.LandingSpeed,duration);
    LaciaAssets.Sound("utilityLanding",Body.footPosition);
    if (landingEffect) Destroy(landingEffect.gameObject);
-   landingEffect=cloak?LaciaAssets.Effect("Utility",Skin5,Body.footPosition,Quaternion.identity,1.17f,transform,false,.8f):null;
+   landingEffect=cloak?LaciaAssets.Effect("Utility",Skin5,Body.footPosition,Quaternion.identity,LaciaCombat.UtilityEffectScale,transform,false,.8f):null;
    if(cloak)ApplyCloakLandingBuffs();else LaciaCombat.Refresh(Body,LaciaCombat.ProjectileShield,duration);
   }
   public int ApplyCloakLandingBuffs(){
@@ -187,9 +187,9 @@ namespace Lacia.RoR2Mod {
    foreach(var teammate in TeamComponent.GetTeamMembers(Body.teamComponent.teamIndex).ToArray()){
     var body=teammate?teammate.body:null;
     // 24 m radius, compared squared.
-    if(!body||!body.healthComponent||!body.healthComponent.alive||(body.corePosition-center).sqrMagnitude>24*24)continue;
-    LaciaCombat.Refresh(body,LaciaCombat.LandingSpeed,5);
-    var sharedCloak=body.GetComponent<LaciaSharedCloak>();if(!sharedCloak)sharedCloak=body.gameObject.AddComponent<LaciaSharedCloak>();sharedCloak.Grant(5);
+    if(!body||!body.healthComponent||!body.healthComponent.alive||(body.corePosition-center).sqrMagnitude>LaciaCombat.CloakShareRadius*LaciaCombat.CloakShareRadius)continue;
+    LaciaCombat.Refresh(body,LaciaCombat.LandingSpeed,LaciaCombat.CloakDuration);
+    var sharedCloak=body.GetComponent<LaciaSharedCloak>();if(!sharedCloak)sharedCloak=body.gameObject.AddComponent<LaciaSharedCloak>();sharedCloak.Grant(LaciaCombat.CloakDuration);
     body.RecalculateStats();applied++;
    }
    return applied;
@@ -313,10 +313,9 @@ namespace Lacia.RoR2Mod {
     // t picks the point on the prev→now segment closest to the body's core, so a fast projectile
     // that crosses the sphere between scans is still caught.
     float t=len>.000001f?Mathf.Clamp01(Vector3.Dot(c-prev,move)/len):0;
-    // 25 is Radius squared. A projectile is blocked only if it was outside the 5 m sphere last
-    // step and its path came within it this step. One already inside when first tracked is never
-    // blocked.
-    if((prev-c).sqrMagnitude>25&&(prev+move*t-c).sqrMagnitude<=25){Interceptions++;blocked.Add(p.gameObject);previous.Remove(id);}
+    // A projectile is blocked only if it was outside the 5 m sphere last step and its path came
+    // within it this step. One already inside when first tracked is never blocked.
+    if((prev-c).sqrMagnitude>Radius*Radius&&(prev+move*t-c).sqrMagnitude<=Radius*Radius){Interceptions++;blocked.Add(p.gameObject);previous.Remove(id);}
    }
    // Ids not seen this scan are dropped so the dictionary does not keep ids of projectiles that no
    // longer exist.
