@@ -316,7 +316,7 @@ namespace Lacia.RoR2Mod
             // 140; the cross-region curve eases from 1 at 30 down to 0.2 at 990, then cuts to
             // silence.
             if (!crossRegion) return distance >= 140f ? 0f : distance <= 6f ? 1f : 6f / distance;
-            return distance > 990f ? 0f : Mathf.Lerp(1f, .2f, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(30f, 990f, distance)));
+            return distance > LaciaCrossRules.MaxDistance ? 0f : Mathf.Lerp(1f, .2f, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(30f, LaciaCrossRules.MaxDistance, distance)));
         }
         private static float gameGain = 1f;
         private static float volumeAt;

@@ -27,14 +27,14 @@ namespace Lacia.RoR2Mod {
   void FixedUpdate(){Age+=Time.fixedDeltaTime;
    // Advances 75 units per second up to the 990 limit. Rotation follows only a real move, because
    // LookRotation of a near-zero delta is undefined.
-   if(!Triggered){var old=transform.position;Distance=Mathf.Min(990f,Distance+75f*Time.fixedDeltaTime);transform.position=LaciaCrossRules.Position(origin,heading,Distance);var delta=transform.position-old;if(delta.sqrMagnitude>0.00001f)transform.rotation=Quaternion.LookRotation(delta);var radius=LaciaCrossRules.ProjectileRadius(Distance);if(visual)visual.transform.localScale=visualScale*radius;
+   if(!Triggered){var old=transform.position;Distance=Mathf.Min(LaciaCrossRules.MaxDistance,Distance+LaciaCrossRules.Speed*Time.fixedDeltaTime);transform.position=LaciaCrossRules.Position(origin,heading,Distance);var delta=transform.position-old;if(delta.sqrMagnitude>0.00001f)transform.rotation=Quaternion.LookRotation(delta);var radius=LaciaCrossRules.ProjectileRadius(Distance);if(visual)visual.transform.localScale=visualScale*radius;
     // Each health component takes a flight hit at most once per second of Age. For example, a
     // target hit at Age 2.3 can be hit again from Age 3.3.
     var hits=InSweptRange(old,transform.position,radius).ToArray();foreach(var t in hits)if(!flightHits.TryGetValue(t.healthComponent,out var until)||Age>=until){flightHits[t.healthComponent]=Age+1;Hit(t,3,0);}
     if(indicator)indicator.Flight(origin,heading,Distance,LaciaCrossRules.Cap(Tier));
     // Reaching the cap alone does not detonate; an enemy must also be touched. At 990 the shot has
     // flown 13.2 s, so Trigger's 0.5 s minimum is always met there.
-    if(Distance>=990f||(Distance>=LaciaCrossRules.Cap(Tier)&&hits.Length>0))Trigger();return;}
+    if(Distance>=LaciaCrossRules.MaxDistance||(Distance>=LaciaCrossRules.Cap(Tier)&&hits.Length>0))Trigger();return;}
    if(!Exploded){windupAge+=Time.fixedDeltaTime;if(windupAge>=DetonationWindup)Explode();return;}fieldAge+=Time.fixedDeltaTime;
    // Six ticks at 0.5 s spacing span the 3 s field. The loop catches up if one frame crosses
    // several tick times, and the epsilon keeps float drift from skipping a tick that falls exactly
@@ -52,7 +52,7 @@ namespace Lacia.RoR2Mod {
   /// Fires only once, and never before 0.5 s of age. Distance is frozen here, so later radius and
   /// damage stop depending on the flight.
   /// </summary>
-  public bool Trigger(){if(Triggered||Age<0.5f)return false;Triggered=true;SnapshotDistance=Distance;AppliedCooldown=LaciaCrossRules.DetonationCooldown(SnapshotDistance,Tier);DetonationWindup=LaciaCrossRules.WindupDuration(Tier);if(controller){controller.StartCooldown(AppliedCooldown);controller.Projectile=null;}if(visual)Destroy(visual);if(indicator)Destroy(indicator.gameObject);
+  public bool Trigger(){if(Triggered||Age<LaciaCrossRules.ManualDelay)return false;Triggered=true;SnapshotDistance=Distance;AppliedCooldown=LaciaCrossRules.DetonationCooldown(SnapshotDistance,Tier);DetonationWindup=LaciaCrossRules.WindupDuration(Tier);if(controller){controller.StartCooldown(AppliedCooldown);controller.Projectile=null;}if(visual)Destroy(visual);if(indicator)Destroy(indicator.gameObject);
    // Effect timers are stretched to the windup length. The owner's client hears the windup without
    // 3D falloff.
    chargeEffect=SpawnVisual(EntityStates.VagrantMonster.ChargeMegaNova.chargingEffectPrefab,0.25f*BlastRadius/16,3/DetonationWindup);areaEffect=SpawnVisual(EntityStates.VagrantMonster.ChargeMegaNova.areaIndicatorPrefab,BlastRadius*2,3/DetonationWindup);foreach(var e in new[]{chargeEffect,areaEffect})if(e){foreach(var curve in e.GetComponentsInChildren<ObjectScaleCurve>(true))curve.timeMax=DetonationWindup;foreach(var alpha in e.GetComponentsInChildren<AnimateShaderAlpha>(true))alpha.timeMax=DetonationWindup;}if(areaEffect)foreach(var curve in areaEffect.GetComponentsInChildren<ObjectScaleCurve>(true))curve.baseScale=Vector3.one*BlastRadius*2;var windup=$"crossRegionWindup.{Mathf.Clamp(Tier,0,6)}";if(LaciaNativeAudio.Load(windup)!=null){windupVoice=LaciaAssets.Sound(windup,transform.position,false,transform,0.3f);if(windupVoice){windupVoice.SetPlaybackRate(1f);if(owner&&owner.hasEffectiveAuthority)windupVoice.spatialBlend=0;}}return true;}
@@ -63,7 +63,7 @@ namespace Lacia.RoR2Mod {
   float Falloff(CharacterBody target)=>LaciaCrossRules.DamageFalloff(Vector3.Distance(transform.position,target.corePosition));
   public void Explode(){if(Exploded)return;Exploded=true;if(chargeEffect)Destroy(chargeEffect);if(areaEffect)Destroy(areaEffect);if(indicator)Destroy(indicator.gameObject);
    // Silence (10 s), slow (20 s) and stun (6 s) apply only to targets that survive the hit.
-   foreach(var target in InRange(BlastRadius).ToArray()){LaciaArmorErosion.Add(target,60);Hit(target,LaciaCrossRules.Explosion(SnapshotDistance,Tier)*Falloff(target),60);if(NetworkServer.active&&target.healthComponent.alive){target.AddTimedBuff(LaciaCombat.CrossSilence,10);target.AddTimedBuff(LaciaCombat.CrossSlow,20);SetStateOnHurt.SetStunOnObject(target.gameObject,6);}}
+   foreach(var target in InRange(BlastRadius).ToArray()){LaciaArmorErosion.Add(target,60);Hit(target,LaciaCrossRules.Explosion(SnapshotDistance,Tier)*Falloff(target),60);if(NetworkServer.active&&target.healthComponent.alive){target.AddTimedBuff(LaciaCombat.CrossSilence,LaciaCrossRules.SilenceDuration);target.AddTimedBuff(LaciaCombat.CrossSlow,LaciaCrossRules.SlowDuration);SetStateOnHurt.SetStunOnObject(target.gameObject,LaciaCrossRules.StunDuration);}}
    // Particle lifetime matches the 3 s field, so FadeExplosion covers the whole effect. The
    // integer Range gives 0 to 3.
    explosionEffect=SpawnVisual(LaciaNativeCombatEffects.ExplosionPrefab(false),BlastRadius/12,1);if(explosionEffect){foreach(var timer in explosionEffect.GetComponentsInChildren<DestroyOnTimer>(true))timer.enabled=false;foreach(var p in explosionEffect.GetComponentsInChildren<ParticleSystem>(true)){var m=p.main;m.startLifetime=3;}}var i=UnityEngine.Random.Range(0,4);LaciaAssets.Sound($"crossRegionExplosion.{i}",transform.position,false,null,0.7f,true);}
@@ -87,7 +87,7 @@ namespace Lacia.RoR2Mod {
  /// <summary>
  /// Draws 65 points from the current distance to the 990 limit. Preview starts the same curve at 0.
  /// </summary>
- public void Flight(Vector3 origin,Vector3 heading,float distance,float cap){arc.positionCount=65;for(var i=0;i<65;i++){var traveled=Mathf.Lerp(distance,990f,i/64f);arc.SetPosition(i,LaciaCrossRules.Position(origin,heading,traveled));}}}
+ public void Flight(Vector3 origin,Vector3 heading,float distance,float cap){arc.positionCount=65;for(var i=0;i<65;i++){var traveled=Mathf.Lerp(distance,LaciaCrossRules.MaxDistance,i/64f);arc.SetPosition(i,LaciaCrossRules.Position(origin,heading,traveled));}}}
 
  public static class LaciaCrossHooks
   {
@@ -121,5 +121,5 @@ namespace Lacia.RoR2Mod {
    /// <summary>
    /// The "0.5" text and ready panel mirror Trigger's 0.5 s minimum age.
    /// </summary>
-   static void Icon(RoR2.UI.SkillIcon __instance){var skill=__instance.targetSkill;if(!skill||!skill.skillDef||skill.skillDef.activationState.stateType!=typeof(LaciaCrossCharge))return;var cross=skill.GetComponent<LaciaCrossController>();if(cross&&cross.Projectile&&!cross.Projectile.Triggered){__instance.iconImage.sprite=LaciaAssets.Icon("DetonateReady");__instance.cooldownText.text=cross.Projectile.Age>=0.5f?string.Empty:"0.5";if(__instance.isReadyPanelObject)__instance.isReadyPanelObject.SetActive(cross.Projectile.Age>=0.5f);}else if(__instance.iconImage)__instance.iconImage.sprite=skill.skillDef.icon;}
+   static void Icon(RoR2.UI.SkillIcon __instance){var skill=__instance.targetSkill;if(!skill||!skill.skillDef||skill.skillDef.activationState.stateType!=typeof(LaciaCrossCharge))return;var cross=skill.GetComponent<LaciaCrossController>();if(cross&&cross.Projectile&&!cross.Projectile.Triggered){__instance.iconImage.sprite=LaciaAssets.Icon("DetonateReady");__instance.cooldownText.text=cross.Projectile.Age>=LaciaCrossRules.ManualDelay?string.Empty:"0.5";if(__instance.isReadyPanelObject)__instance.isReadyPanelObject.SetActive(cross.Projectile.Age>=LaciaCrossRules.ManualDelay);}else if(__instance.iconImage)__instance.iconImage.sprite=skill.skillDef.icon;}
   }}

@@ -36,7 +36,7 @@ public static class LaciaCrossRules
     /// Full growth keeps the full cooldown, and zero distance keeps 30% of it. Tier 2 at distance
     /// 100 gives growth 0.5 and 40 × 0.65 = 26.
     /// </summary>
-    public static float DetonationCooldown(float distance,int tier)=>Cooldown(tier)*(1-.7f*(1-Growth(distance,tier)));
+    public static float DetonationCooldown(float distance,int tier)=>Cooldown(tier)*(1-EarlyDetonationRefundFraction*(1-Growth(distance,tier)));
     /// <summary>
     /// Grows linearly to 41 at 50, then quadratically to 320 at 500; both pieces meet at 41.
     /// </summary>
@@ -248,7 +248,7 @@ public sealed class LaciaArmorErosion:MonoBehaviour
         if(!NetworkServer.active||!body||value<=0)return;
         var e=body.GetComponent<LaciaArmorErosion>();
         if(!e)e=body.gameObject.AddComponent<LaciaArmorErosion>();
-        e.  Amount+=value;body.RecalculateStats();
+        e.Amount+=value;body.RecalculateStats();
     }
 }
 

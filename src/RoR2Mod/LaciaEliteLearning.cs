@@ -87,7 +87,7 @@ namespace Lacia.RoR2Mod
             if (!NetworkServer.active || report == null || !report.victimIsElite
                 || report.victimBodyIndex == BodyIndex.None
                 || report.victimTeamIndex == TeamIndex.Player || report.victimTeamIndex == TeamIndex.Neutral
-                || (int)report.victimTeamIndex == -1
+                || report.victimTeamIndex == TeamIndex.None
                 || report.attackerTeamIndex != TeamIndex.Player
                 || !report.attackerBody || !report.attackerMaster || !HasLacia() || !species.Add(report.victimBodyIndex)) return false;
             AwardCount++;

@@ -96,7 +96,7 @@ namespace Lacia.RoR2Mod
                 if(collider.gameObject!=nativeShield){collider.gameObject.SetActive(true);collider.enabled=true;}
             }
             // The radius field is private, so it is written by reflection.
-            AccessTools.Field(typeof(BetterBlockingEnablerSphere),"radius").SetValue(nativeShield.GetComponent<BetterBlockingEnablerSphere>(),5f);
+            AccessTools.Field(typeof(BetterBlockingEnablerSphere),"radius").SetValue(nativeShield.GetComponent<BetterBlockingEnablerSphere>(),LaciaShieldInterceptor.Radius);
             nativeShield.AddComponent<LaciaMobileShield>();
             GameObject commando=LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/CommandoBody");
             if(!commando){throw new Exception("Commando body missing");}
@@ -114,7 +114,7 @@ namespace Lacia.RoR2Mod
             CharacterBody body=BodyPrefab.GetComponent<CharacterBody>();
             // Clears the body index copied from Commando, so the clone does not claim Commando's
             // catalog slot.
-            body.bodyIndex=(BodyIndex)(-1);
+            body.bodyIndex=BodyIndex.None;
             body.portraitIcon=LaciaAssets.Texture("Portrait");
             body.baseNameToken="LACIA_NAME";
             body.subtitleNameToken="LACIA_SUBTITLE";

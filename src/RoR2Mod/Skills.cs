@@ -245,7 +245,7 @@ namespace Lacia.RoR2Mod
                     actor.GrantNearGroundUtility(Cloak);
                     if (NetworkServer.active)
                     {
-                        bool down = GetAimRay().direction.y < -Mathf.Sin(40f * Mathf.Deg2Rad);
+                        bool down = GetAimRay().direction.y < -Mathf.Sin(DivePitchThreshold * Mathf.Deg2Rad);
                         LaciaCombat.Blast(characterBody, characterBody.footPosition, characterBody.damage * (down ? 6f : 3f), down ? 12f : 6f, .5f, null, DamageSource.Utility, 1f);
                     }
                 }
@@ -261,7 +261,7 @@ namespace Lacia.RoR2Mod
             Vector3 aim = GetAimRay().direction.normalized;
             // pitch is positive when aiming below the horizon. upwardFraction is nonzero only for
             // upward aim.
-            float pitch = Mathf.Asin(Mathf.Clamp(-aim.y, -1f, 1f)) * Mathf.Rad2Deg; dive = aim.y < -Mathf.Sin(40f * Mathf.Deg2Rad); upwardFraction = Mathf.Clamp01(aim.y);
+            float pitch = Mathf.Asin(Mathf.Clamp(-aim.y, -1f, 1f)) * Mathf.Rad2Deg; dive = aim.y < -Mathf.Sin(DivePitchThreshold * Mathf.Deg2Rad); upwardFraction = Mathf.Clamp01(aim.y);
             horizontalFraction = Mathf.Sqrt(Mathf.Max(0f, 1f - upwardFraction * upwardFraction)); previousPhase = 0f;
             // horizontalBlend goes from 0 at level or upward aim to 1 at 40° down. At 20° down it
             // is 0.5, giving verticalTerminal 40 and launchUp 11.25.
