@@ -129,7 +129,6 @@ namespace Lacia.RoR2Mod
                 return;
             }
             buffDepth++;
-            Lease lease;
             try
             {
                 for (var i = 0; i < count; i++)
@@ -141,15 +140,14 @@ namespace Lacia.RoR2Mod
             {
                 buffDepth--;
             }
-            lease = new Lease { buff = buff.buffIndex, count = count };
+            var lease = new Lease { buff = buff.buffIndex, count = count };
             leases.Add(lease);
             StartCoroutine(Expire(lease));
         }
 
         private void Debt(BuffIndex index, int count)
         {
-            var existing = 0;
-            removalDebt.TryGetValue(index, out existing);
+            removalDebt.TryGetValue(index, out var existing);
             removalDebt[index] = existing + count;
         }
 
@@ -224,21 +222,21 @@ namespace Lacia.RoR2Mod
                     // Refunds 10% of the remaining cooldown, so 20 s left gains 2 s.
                     slot.RunRecharge(Mathf.Max(0f, slot.cooldownRemaining) * 0.1f);
                 }
-                var activeState = (int)CurrentOverride.GetValue(slot);
+                var activeOverride = (int)CurrentOverride.GetValue(slot);
                 // While an override is active, the base skill recharges on its own stopwatch and
                 // gets the same 10%.
-                if (IsR(slot.baseSkill) && activeState >= 0 && slot.GetBaseStock() < slot.GetBaseMaxStock())
+                if (IsR(slot.baseSkill) && activeOverride >= 0 && slot.GetBaseStock() < slot.GetBaseMaxStock())
                 {
                     slot.baseRechargeStopwatch += Mathf.Max(0f, Interval(slot, slot.baseSkill) - slot.baseRechargeStopwatch) * 0.1f;
                 }
-                var states = (GenericSkill.SkillOverride[])Overrides.GetValue(slot);
-                for (var i = 0; i < states.Length; i++)
+                var skillOverrides = (GenericSkill.SkillOverride[])Overrides.GetValue(slot);
+                for (var i = 0; i < skillOverrides.Length; i++)
                 {
                     // The active entry is skipped because it was already refunded through
                     // slot.skillDef.
-                    if (i != activeState && IsR(states[i].skillDef) && states[i].stock < states[i].skillDef.GetMaxStock(slot))
+                    if (i != activeOverride && IsR(skillOverrides[i].skillDef) && skillOverrides[i].stock < skillOverrides[i].skillDef.GetMaxStock(slot))
                     {
-                        states[i].rechargeStopwatch += Mathf.Max(0f, Interval(slot, states[i].skillDef) - states[i].rechargeStopwatch) * 0.1f;
+                        skillOverrides[i].rechargeStopwatch += Mathf.Max(0f, Interval(slot, skillOverrides[i].skillDef) - skillOverrides[i].rechargeStopwatch) * 0.1f;
                     }
                 }
             }
