@@ -91,34 +91,34 @@ namespace Lacia.RoR2Mod {
             }
             var effectObject=UnityEngine.Object.Instantiate(prefab,position,rotation,parent);
             effectObject.name="LaciaEffect_"+baseKey;effectObject.transform.localScale=Vector3.one*scale;
-            var user=effectObject.AddComponent<LaciaSourceEffect>();
-            user.sourceData=effectSources[baseKey];
+            var effect=effectObject.AddComponent<LaciaSourceEffect>();
+            effect.sourceData=effectSources[baseKey];
             // Every path must resolve under the instance; a missing surface or particle path fails
             // on GetComponent.
-            user.effectBones=Array.ConvertAll(export.bones,p=>Find(effectObject.transform,p));
-            user.surfaces=Array.ConvertAll(export.surfaces,p=>Find(effectObject.transform,p).GetComponent<SkinnedMeshRenderer>());
-            user.particles=Array.ConvertAll(export.particles,p=>Find(effectObject.transform,p).GetComponent<ParticleSystem>());
+            effect.effectBones=Array.ConvertAll(export.bones,p=>Find(effectObject.transform,p));
+            effect.surfaces=Array.ConvertAll(export.surfaces,p=>Find(effectObject.transform,p).GetComponent<SkinnedMeshRenderer>());
+            effect.particles=Array.ConvertAll(export.particles,p=>Find(effectObject.transform,p).GetComponent<ParticleSystem>());
             // Two paths that both find no renderer also count as duplicates here.
-            if(user.surfaces.Distinct().Count()!=user.surfaces.Length)
+            if(effect.surfaces.Distinct().Count()!=effect.surfaces.Length)
                 // Each surface path must resolve to its own renderer.
                 throw new InvalidOperationException("Outdated ambiguous effect bundle: "+baseKey);
-            user.surfaceMaterials=export.surfaceMaterials;user.surfaceBones=export.surfaceBones;user.particleBones=export.particleBones;
-            user.loop=loop;user.lifetime=lifetime;user.Sample(.04f);
+            effect.surfaceMaterials=export.surfaceMaterials;effect.surfaceBones=export.surfaceBones;effect.particleBones=export.particleBones;
+            effect.loop=loop;effect.lifetime=lifetime;effect.Sample(.04f);
             // The shield effect is kept light: no offscreen updates, fewer particles.
             if(key=="Utility"){
-                foreach(var surface in user.surfaces)surface.updateWhenOffscreen=false;
-                foreach(var particle in user.particles){
+                foreach(var surface in effect.surfaces)surface.updateWhenOffscreen=false;
+                foreach(var particle in effect.particles){
                     var main=particle.main;main.maxParticles=16;
                     var emission=particle.emission;emission.rateOverTimeMultiplier*=.5f;
                 }
             }
             // Other effects get _Intensity 1 through a property block, which leaves the shared
             // material unchanged.
-            if(key!="Utility")foreach(var particle in user.particles){
+            if(key!="Utility")foreach(var particle in effect.particles){
                 var renderer=particle.GetComponent<ParticleSystemRenderer>();
                 var block=new MaterialPropertyBlock();block.SetFloat("_Intensity",1);renderer.SetPropertyBlock(block);
             }
-            return user;
+            return effect;
         }
         /// <summary>Plays the source audio even if the supplied bundle omitted this key from the alias manifest.</summary>
         public static LaciaAudioVoice Sound(string key, Vector3 point, bool loop=false, Transform parent=null, float volume=.35f) => Sound(key,point,loop,parent,volume,false);

@@ -134,7 +134,7 @@ namespace Lacia.RoR2Mod
             {
                 if (new string(reader.ReadChars(4)) != "RIFF") throw new InvalidDataException("Not RIFF: " + file);
                 reader.ReadUInt32(); reader.ReadChars(4);
-                ushort tag = 0, channels = 0, align = 0;
+                ushort tag = 0, channels = 0, bits = 0;
                 int rate = 0;
                 byte[] raw = null;
                 while (reader.BaseStream.Position + 8 <= reader.BaseStream.Length)
@@ -145,7 +145,7 @@ namespace Lacia.RoR2Mod
                     if (id == "fmt ")
                     {
                         tag = reader.ReadUInt16(); channels = reader.ReadUInt16(); rate = reader.ReadInt32(); reader.ReadInt32();
-                        reader.ReadUInt16(); align = reader.ReadUInt16();
+                        reader.ReadUInt16(); bits = reader.ReadUInt16();
                         // For WAVE_FORMAT_EXTENSIBLE this skips cbSize, valid bits and channel
                         // mask, then reads the real format tag from the start of the subformat
                         // GUID.
@@ -157,16 +157,15 @@ namespace Lacia.RoR2Mod
                     reader.BaseStream.Position = end + (size & 1);
                 }
                 if (raw == null || (channels != 1 && channels != 2) || rate <= 0 || (tag != 1 && tag != 3)) throw new InvalidDataException("Unsupported WAV: " + file);
-                // "align" holds bits per sample, the second of the two fields read, so data gets
-                // one entry per sample: 4800 bytes of 16-bit stereo give 2400 entries, or 1200
-                // frames.
-                int bytes = align / 8, frames = raw.Length / bytes;
+                // Data gets one entry per sample: 4800 bytes of 16-bit stereo give 2400 entries, or
+                // 1200 frames.
+                int bytes = bits / 8, frames = raw.Length / bytes;
                 float[] data = new float[frames];
                 for (int i = 0, o = 0; i < frames; i++, o += bytes)
-                    data[i] = tag == 3 && align == 32 ? BitConverter.ToSingle(raw, o) : align == 16 ? BitConverter.ToInt16(raw, o) / 32768f
-                        : align == 24 ? ((raw[o] | raw[o + 1] << 8 | raw[o + 2] << 16) << 8) / 2147483648f
-                        : align == 32 ? BitConverter.ToInt32(raw, o) / 2147483648f
-                        : align == 8 ? (raw[o] - 128) / 128f : throw new InvalidDataException("Unsupported PCM bits");
+                    data[i] = tag == 3 && bits == 32 ? BitConverter.ToSingle(raw, o) : bits == 16 ? BitConverter.ToInt16(raw, o) / 32768f
+                        : bits == 24 ? ((raw[o] | raw[o + 1] << 8 | raw[o + 2] << 16) << 8) / 2147483648f
+                        : bits == 32 ? BitConverter.ToInt32(raw, o) / 2147483648f
+                        : bits == 8 ? (raw[o] - 128) / 128f : throw new InvalidDataException("Unsupported PCM bits");
                 return clips[key] = new Clip { data = data, channels = channels, rate = rate };
             }
         }

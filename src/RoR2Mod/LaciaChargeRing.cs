@@ -121,13 +121,11 @@ public sealed class LaciaChargeRing : MonoBehaviour {
     bool flight = cross.Projectile || cross.Recovering;
     float progress = cross.UiProgress;
     int unlocked = flight ? 7 : progress < 3f ? 0 : LaciaCrossRules.Tier(progress) + 1;
-    // This local hides the field of the same name, so the charge ring's full state is left as it
-    // was.
-    bool full = unlocked == 7;
-    var color = flight && cross.Projectile && cross.Projectile.DamageCapped ? FlightIndicatorColor(Time.time) : full ? FullColor : ChargingColor;
+    bool allTiers = unlocked == 7;
+    var color = flight && cross.Projectile && cross.Projectile.DamageCapped ? FlightIndicatorColor(Time.time) : allTiers ? FullColor : ChargingColor;
     // Below 3 the ring fills over three units, so 1.5 gives 0.5. Above that it shows the
     // fractional part, so 4.25 gives 0.25, until all seven tiers fill it.
-    float amount = flight ? 1f : progress < 3f ? progress / 3f : full ? 1f : Mathf.Repeat(progress, 1f);
+    float amount = flight ? 1f : progress < 3f ? progress / 3f : allTiers ? 1f : Mathf.Repeat(progress, 1f);
     fill.fillAmount = glow.fillAmount = edge.fillAmount = amount;
     fill.color = color; edge.color = new Color(color.r, color.g, color.b, .9f); glow.color = new Color(color.r, color.g, color.b, .35f);
     for (int index = 0; index < 7; index++) tiers[index].color = new Color(color.r, color.g, color.b, index < unlocked ? 1f : .18f);

@@ -110,9 +110,9 @@ namespace Lacia.RoR2Mod {
     // grounded.
     if(PendingLanding && Body.characterMotor){if(!Body.characterMotor.isGrounded)wasAirborne=true;if(Time.fixedTime>=impactAllowedAt && (pendingImpact || (!DashInFlight && wasAirborne && Body.characterMotor.isGrounded)))Land(false);}
    }
-   bool rain=Body.HasBuff(LaciaCombat.TeamBuff)||FourShotActive||LaciaCrossController.IsCharging(Body);
-   if (rain && !specialLoop) specialLoop=LaciaAssets.Sound(Skin5?"specialLoopSkin5":"specialLoop",Body.corePosition,true,transform,.18f);
-   if(!rain)StopLoop(ref specialLoop);
+   bool specialActive=Body.HasBuff(LaciaCombat.TeamBuff)||FourShotActive||LaciaCrossController.IsCharging(Body);
+   if (specialActive && !specialLoop) specialLoop=LaciaAssets.Sound(Skin5?"specialLoopSkin5":"specialLoop",Body.corePosition,true,transform,.18f);
+   if(!specialActive)StopLoop(ref specialLoop);
   }
   public void BeginCharge() {
    Charging=true;ChargeProgress=0;fullLoop=false;

@@ -53,10 +53,10 @@ public sealed class LaciaShotProjectile : MonoBehaviour
                 stopperMask=LayerIndex.world.mask,
                 filterCallback=(BulletAttack bullet,ref BulletAttack.BulletHit hit)=>
                 {
-                    var hurtBox=hit.hitHurtBox;var hit2=hurtBox?hurtBox.healthComponent:null;
+                    var hurtBox=hit.hitHurtBox;var health=hurtBox?hurtBox.healthComponent:null;
                     // struck rejects a health component already hit, so a body with several
                     // hurtboxes takes the shot only once.
-                    if(hit2&&(!LaciaProjectileUtility.CanHit(owner.Body,hit2)||struck.Contains(hit2)))return false;
+                    if(health&&(!LaciaProjectileUtility.CanHit(owner.Body,health)||struck.Contains(health)))return false;
                     return BulletAttack.defaultFilterCallback(bullet,ref hit);
                 },
                 hitCallback=(BulletAttack bullet,ref BulletAttack.BulletHit hit)=>

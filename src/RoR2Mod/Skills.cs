@@ -45,9 +45,9 @@ namespace Lacia.RoR2Mod
                 ignoredOwner = projectile.owner;
                 foreach (Collider ownerCollider in ignoredOwner.GetComponentsInChildren<Collider>(true))
                 {
-                    foreach (Collider raceway in shieldColliders)
+                    foreach (Collider shieldCollider in shieldColliders)
                     {
-                        if (ownerCollider && raceway) Physics.IgnoreCollision(ownerCollider, raceway, true);
+                        if (ownerCollider && shieldCollider) Physics.IgnoreCollision(ownerCollider, shieldCollider, true);
                     }
                 }
                 ownerMotor = ignoredOwner.GetComponent<CharacterMotor>();
